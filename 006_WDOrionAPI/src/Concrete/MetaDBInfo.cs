@@ -1,0 +1,54 @@
+using System.Collections.Generic;
+using WDOrionAPI.Serializable;
+
+namespace WDOrionAPI.Concrete
+{
+    /// <summary>
+    /// Snapshot of the metadata database in client form. Both lists start empty and are never
+    /// replaced.
+    /// </summary>
+    public class MetaDBInfo
+    {
+        internal MetaDBInfo()
+        {
+            Directories = new List<MetaDirectoryInfo>();
+            Files = new List<MetaFileInfo>();
+        }
+
+        /// <summary>
+        /// Converts the wire record first, clamping a negative modified time to 0.
+        /// </summary>
+        internal void Add(MetaDbInfoDir info)
+        {
+            MetaDirectoryInfo info2 = new MetaDirectoryInfo(info);
+            Directories.Add(info2);
+        }
+
+        internal void Add(MetaDirectoryInfo info)
+        {
+            Directories.Add(info);
+        }
+
+        /// <summary>
+        /// Same for files, with the full path rebuilt from parent path and name.
+        /// </summary>
+        internal void Add(MetaDbInfoFile info)
+        {
+            MetaFileInfo info2 = new MetaFileInfo(info);
+            Files.Add(info2);
+        }
+
+        internal void Add(MetaFileInfo info)
+        {
+            Files.Add(info);
+        }
+
+        public List<MetaDirectoryInfo> Directories { get; protected set; }
+
+        public List<MetaFileInfo> Files { get; protected set; }
+
+        public uint GeneratedTime { get; set; }
+
+        public uint LastPurgeTime { get; set; }
+    }
+}
