@@ -1,0 +1,43 @@
+using System;
+using System.IO;
+using WDLog;
+using Xunit;
+
+namespace Backend.Tests
+{
+    public class LoggerTests
+    {
+        private static string NewFolder()
+        {
+            return Path.Combine(Path.GetTempPath(), "wdlog-" + Guid.NewGuid().ToString("N"));
+        }
+
+        [Fact]
+        public void LogErrorWritesLocationMessageAndException()
+        {
+            Logger logger = new Logger(LogType.FILE_ONLY, "Company", "App", "test.log", NewFolder(), 1);
+            logger.Log("Here", "first message");
+            logger.LogError("There", "it failed", new InvalidOperationException("bad state"));
+
+            string text = File.ReadAllText(logger.FilePath);
+            Assert.Contains("[Here] first message", text);
+            Assert.Contains("[There] ERROR it failed", text);
+            Assert.Contains("bad state", text);
+        }
+
+        [Fact]
+        public void FileStaysUnderItsSizeLimit()
+        {
+            Logger logger = new Logger(LogType.FILE_ONLY, "Company", "App", "big.log", NewFolder(), 1);
+            string message = new string('x', 1000);
+            for (int i = 0; i < 1500; i++)
+            {
+                logger.Log("Loop", message);
+            }
+
+            Assert.True(new FileInfo(logger.FilePath).Length <= 1024 * 1024);
+            Assert.True(File.Exists(logger.FilePath + ".old"));
+            Assert.Contains("Loop", File.ReadAllText(logger.FilePath));
+        }
+    }
+}

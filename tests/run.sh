@@ -1,0 +1,43 @@
+#!/usr/bin/env bash
+# Builds the solution, then runs the tests inside two private network namespaces
+# (shared/CONVENTIONS.md): backend_a holds the tests and the stand-in devices (10.99.0.1 is the
+# host, 10.99.0.10-19 are free for stand-ins), backend_b is the neighbour 10.99.0.2.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+
+command -v ip >/dev/null || { apt-get update -qq && apt-get install -y -qq iproute2 >/dev/null; }
+command -v ping >/dev/null || { apt-get update -qq && apt-get install -y -qq iputils-ping >/dev/null; }
+
+dotnet build Backend.sln -nologo -v q
+
+A=backend_a
+B=backend_b
+cleanup()
+{
+    ip netns del $A 2>/dev/null || true
+    ip netns del $B 2>/dev/null || true
+    rm -rf /etc/netns/$A
+}
+trap cleanup EXIT
+cleanup
+
+ip netns add $A
+ip netns add $B
+ip link add backend_va type veth peer name backend_vb
+ip link set backend_va netns $A
+ip link set backend_vb netns $B
+ip -n $A link set lo up
+ip -n $A addr add 10.99.0.1/24 dev backend_va
+for i in $(seq 10 19); do ip -n $A addr add 10.99.0.$i/24 dev backend_va; done
+ip -n $A link set backend_va up
+ip -n $A route add default dev backend_va
+ip -n $B link set lo up
+ip -n $B addr add 10.99.0.2/24 dev backend_vb
+ip -n $B link set backend_vb up
+
+mkdir -p /etc/netns/$A
+printf '127.0.0.1 localhost\n10.99.0.1 %s\n' "$(hostname)" > /etc/netns/$A/hosts
+printf 'nameserver 127.0.0.1\n' > /etc/netns/$A/resolv.conf
+ip netns exec $A ping -c 1 -W 2 10.99.0.2 >/dev/null
+
+ip netns exec $A dotnet test tests/Backend.Tests/Backend.Tests.csproj --no-build -nologo "$@"
