@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Builds the solution, then runs the tests inside two private network namespaces
-# (shared/CONVENTIONS.md): backend_a holds the tests and the stand-in devices (10.99.0.1 is the
-# host, 10.99.0.10-19 are free for stand-ins), backend_b is the neighbour 10.99.0.2.
+# (shared/CONVENTIONS.md): A holds the tests and the stand-in devices (10.99.0.1 is the
+# host, 10.99.0.10-19 are free for stand-ins), B is the neighbour 10.99.0.2.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
@@ -10,8 +10,10 @@ command -v ping >/dev/null || { apt-get update -qq && apt-get install -y -qq ipu
 
 dotnet build Backend.sln -nologo -v q
 
-A=backend_a
-B=backend_b
+# BACKEND_NS names the pair, so runs in two checkouts don't meet (at most 9 characters).
+NS=${BACKEND_NS:-backend}
+A=${NS}_a
+B=${NS}_b
 cleanup()
 {
     ip netns del $A 2>/dev/null || true
@@ -23,17 +25,17 @@ cleanup
 
 ip netns add $A
 ip netns add $B
-ip link add backend_va type veth peer name backend_vb
-ip link set backend_va netns $A
-ip link set backend_vb netns $B
+ip link add ${NS}_va type veth peer name ${NS}_vb
+ip link set ${NS}_va netns $A
+ip link set ${NS}_vb netns $B
 ip -n $A link set lo up
-ip -n $A addr add 10.99.0.1/24 dev backend_va
-for i in $(seq 10 19); do ip -n $A addr add 10.99.0.$i/24 dev backend_va; done
-ip -n $A link set backend_va up
-ip -n $A route add default dev backend_va
+ip -n $A addr add 10.99.0.1/24 dev ${NS}_va
+for i in $(seq 10 19); do ip -n $A addr add 10.99.0.$i/24 dev ${NS}_va; done
+ip -n $A link set ${NS}_va up
+ip -n $A route add default dev ${NS}_va
 ip -n $B link set lo up
-ip -n $B addr add 10.99.0.2/24 dev backend_vb
-ip -n $B link set backend_vb up
+ip -n $B addr add 10.99.0.2/24 dev ${NS}_vb
+ip -n $B link set ${NS}_vb up
 
 mkdir -p /etc/netns/$A
 printf '127.0.0.1 localhost\n10.99.0.1 %s\n' "$(hostname)" > /etc/netns/$A/hosts
