@@ -474,10 +474,10 @@ namespace LormeVia
                     switch (LocaleMgr.Instance.CultureFolder)
                     {
                         case "zh_CN.lproj":
-                            ff = new FontFamily("MingLiU");
+                            ff = new FontFamily("SimSun");
                             break;
                         case "zh_TW.lproj":
-                            ff = new FontFamily("SimSun");
+                            ff = new FontFamily("MingLiU");
                             break;
                         case "ja_JP.lproj":
                             ff = new FontFamily("MS UI Gothic");
