@@ -11,8 +11,21 @@ using Xunit;
 
 namespace Backend.Tests.Network
 {
-    public class WirelessAndServiceTests
+    public sealed class WirelessAndServiceTests : IDisposable
     {
+        private const string InitScript = "/etc/init.d/backendsvc";
+
+        public WirelessAndServiceTests()
+        {
+            Directory.CreateDirectory("/etc/init.d");
+            File.WriteAllText(InitScript, "#!/bin/sh\n");
+        }
+
+        public void Dispose()
+        {
+            File.Delete(InitScript);
+        }
+
         private static WlanAvailableNetwork Available(string ssid, bool secured, Dot11AuthAlgorithm auth, uint quality)
         {
             var network = new WlanAvailableNetwork { securityEnabled = secured, dot11DefaultAuthAlgorithm = auth, wlanSignalQuality = quality };
@@ -72,7 +85,7 @@ namespace Backend.Tests.Network
 
         private static string IdleInitScript()
         {
-            return Directory.GetFiles("/etc/init.d").Select(Path.GetFileName).First(o => o.Length <= 15 && Process.GetProcessesByName(o).Length == 0);
+            return Path.GetFileName(InitScript);
         }
 
         [Fact]
