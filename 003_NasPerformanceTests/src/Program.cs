@@ -43,7 +43,7 @@ namespace NasPerformanceTests
             // the same name.
             string logFileName = "Tests_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".log";
 
-            string logFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            string logFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
 
             logFolderPath = Path.Combine(logFolderPath, "ObsaVio");
 
