@@ -165,7 +165,7 @@ namespace TalbeDex
                             }
                         }
 
-                        if (loc != string.Empty && device != null)
+                        if ((loc != string.Empty || !added) && device != null)
                         {
                             if (added)
                             {
