@@ -2499,7 +2499,7 @@ namespace WDOrionAPI
 
 		static public Orion CreateInstanceById(string id, string ipAddress)
 		{
-			return CreateInstanceById(id, new Uri(ipAddress));
+			return CreateInstanceById(id, new UriBuilder("http", ipAddress, 80).Uri);
 		}
 
 		static public Orion CreateInstanceById(string id, Uri url, string deviceUser = null, string deviceUserAuthCode = null)
@@ -2591,7 +2591,7 @@ namespace WDOrionAPI
 					// inStream must be seekable.
 					inStream.CopyTo(output);
 
-					string outpuStr = UTF8Encoding.UTF8.GetString(output.GetBuffer());
+					string outpuStr = UTF8Encoding.UTF8.GetString(output.ToArray());
 
 					LogString(outpuStr, location);
 				}
@@ -2618,7 +2618,7 @@ namespace WDOrionAPI
 		{
 			if (IsLogging || forceLogging)
 			{
-				Logger.Log(msg, location);
+				Logger.Log(location, msg);
 			}
 		}
 

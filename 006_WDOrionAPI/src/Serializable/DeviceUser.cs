@@ -19,7 +19,7 @@ namespace WDOrionAPI.Serializable
         [DataMember(Name = "device_user_auth_code")]
         public string DeviceUserAuthCode { get; set; }
 
-        [DataMember(Name = "user_name")]
+        [DataMember(Name = "username")]
         public string UserName { get; set; }
 
         [DataMember(Name = "device_reg_date")]
