@@ -2974,18 +2974,17 @@ namespace WDOrionAPI
 
             header.Append("--");
             header.Append(boundary);
-            // AppendLine uses Environment.NewLine, which is CRLF on Windows, as multipart needs.
             // The blank line at the end separates the part headers from the payload.
-            header.AppendLine();
+            header.Append("\r\n");
 
             foreach (string name in headers.AllKeys)
             {
                 header.Append(name);
                 header.Append(": ");
-                header.AppendLine(headers[name]);
+                header.Append(headers[name] + "\r\n");
             }
 
-            header.AppendLine();
+            header.Append("\r\n");
 
             return Encoding.UTF8.GetBytes(header.ToString());
         }
