@@ -119,11 +119,12 @@ namespace Backend.Tests.Orion
                 Assert.Contains("device_user_auth_code=" + user.DeviceUserAuthCode, metrics.ToString());
                 user.SetDeviceUser(1, "Laptop", "tests");
                 Assert.Equal(Orion.CreateRemoteUserAccountResult.NewAccountCreated, user.CreateWD2goDeviceUser("ann@example.com", "", "Ann Lee"));
-                Assert.Contains(user.GetDeviceUsers(), u => u.DeviceUserId == user.DeviceUserID && u.Name == "Laptop");
+                Assert.Contains(user.GetDeviceUsers(), u => u.DeviceUserId == user.DeviceUserID && u.Name == "Laptop" && u.UserName == "admin");
                 Assert.Contains(user.GetDeviceUserInfoList(), u => u.Email == "ann@example.com");
                 DeviceUserInfo me = user.GetDeviceUserInfo();
                 Assert.Equal("Laptop", me.Name);
                 Assert.Equal("tests", me.Application);
+                Assert.Equal("admin", me.UserName);
 
                 // Cookie mode: the session cookie replaces the query credentials.
                 using (Orion cookie = new Orion(Url, user.DeviceUserID, user.DeviceUserAuthCode) { UseCookies = true })
