@@ -81,12 +81,12 @@ namespace Backend.Tests.Central
                 central.AuthenticateWD2goAccount("owner@example.test", "secret");
             }
 
-            Orion orion = new Orion(new Uri("http://10.99.0.10/"), "1001", "abc123") { LogoutOnDispose = false };
+            WDOrionAPI.Orion orion = new WDOrionAPI.Orion(new Uri("http://10.99.0.10/"), "1001", "abc123") { LogoutOnDispose = false };
             foreach (bool isFolder in new[] { false, true })
             {
                 string request = (isFolder ? "dir_contents" : "file_contents") + "/Public/a#b c?rest_method=GET&device_user_id=1001";
                 string expected = "http://mycloud.owner1.remote.backend.test:8080/api/1.0/rest/" + request.Replace("#", "%23").Replace(" ", "%20")
-                    + "&request_auth_code=" + Orion.ComputeHash("abc123/api/1.0/rest/" + request);
+                    + "&request_auth_code=" + WDOrionAPI.Orion.ComputeHash("abc123/api/1.0/rest/" + request);
                 Assert.Equal(expected, orion.GetDownloadURL("/Public/a#b c", isFolder, Host));
             }
         }
