@@ -57,11 +57,11 @@ namespace NasDevice
                 ["GET port_test"] = c => Xml("port_test", X("deviceid", s.DeviceId)),
                 ["GET update_counts"] = c => Json(new { update_counts = s.Counts }),
                 ["GET eula_acceptance"] = c => s.EulaAccepted ? Xml("eula_acceptance", X("accepted", "yes")) : Error(404, "eula_acceptance", "EULA not accepted"),
-                ["POST eula_acceptance"] = c => Set(c, "eula_acceptance", "system_state", () => s.EulaAccepted = Yes(c["accepted"], "yes") ?? throw Bad("accepted must be yes")),
+                ["POST eula_acceptance"] = c => Set("eula_acceptance", "system_state", () => s.EulaAccepted = Yes(c["accepted"], "yes") ?? throw Bad("accepted must be yes")),
                 ["GET device"] = c => Device(),
-                ["PUT device"] = c => Set(c, "device", "system_state", () => s.RemoteAccess = Yes(c["remote_access"], "true", "false") ?? throw Bad("remote_access must be true or false")),
+                ["PUT device"] = c => Set("device", "system_state", () => s.RemoteAccess = Yes(c["remote_access"], "true", "false") ?? throw Bad("remote_access must be true or false")),
                 ["GET device_description"] = c => Xml("device_description", X("machine_name", s.HostName), X("machine_desc", s.Description)),
-                ["PUT device_description"] = c => Set(c, "device_description", "system_state", () => { s.HostName = Required(c, "machine_name"); s.Description = c["machine_desc"] ?? s.Description; }),
+                ["PUT device_description"] = c => Set("device_description", "system_state", () => { s.HostName = Required(c, "machine_name"); s.Description = c["machine_desc"] ?? s.Description; }),
                 ["GET device_registration"] = c => Xml("device_registration", X("registered", (s.Registration != null) ? "yes" : "no")),
                 ["POST device_registration"] = Register,
                 ["GET local_login"] = LocalLogin,
@@ -91,7 +91,7 @@ namespace NasDevice
                 ["PUT file_contents"] = WriteFile,
                 ["GET metadb_info"] = MetaDb,
                 ["GET firmware_info"] = c => FirmwareInfo(),
-                ["PUT firmware_info"] = c => Set(c, "firmware_info", "firmware_update", () => s.OfferedFirmware = s.OfferedFirmware ?? NextVersion(s.Firmware)),
+                ["PUT firmware_info"] = c => Set("firmware_info", "firmware_update", () => s.OfferedFirmware = s.OfferedFirmware ?? NextVersion(s.Firmware)),
                 ["GET firmware_update"] = c => FirmwareUpdate(),
                 ["PUT firmware_update"] = StartUpdate,
                 ["GET firmware_update_configuration"] = c => Xml("firmware_update_configuration", X("auto_install", s.AutoInstall), X("auto_install_day", s.AutoInstallDay), X("auto_install_hour", s.AutoInstallHour)),
@@ -253,7 +253,7 @@ namespace NasDevice
         /// <summary>
         /// Changes state, counts the change under its update count and answers success.
         /// </summary>
-        private IResult Set(Call c, string root, string count, Action change)
+        private IResult Set(string root, string count, Action change)
         {
             change();
             _State.Count(count);
@@ -889,7 +889,7 @@ namespace NasDevice
             bool enable = Yes(c["auto_install"], "enable", "disable") ?? throw Bad("auto_install must be enable or disable");
             ulong day = (ulong)Number(c, "auto_install_day");
             ulong hour = (ulong)Number(c, "auto_install_hour");
-            return Set(c, "firmware_update_configuration", "firmware_update", () =>
+            return Set("firmware_update_configuration", "firmware_update", () =>
             {
                 s.AutoInstall = enable ? "enable" : "disable";
                 s.AutoInstallDay = day;
@@ -913,7 +913,7 @@ namespace NasDevice
             {
                 return Error(400, "raid_configuration", "RAID mode " + mode + " is not possible on " + s.Drives + " drive(s)");
             }
-            return Set(c, "raid_configuration", "system_state", () =>
+            return Set("raid_configuration", "system_state", () =>
             {
                 s.RaidMode = mode;
                 s.RaidStarted = DateTime.UtcNow;
@@ -951,7 +951,7 @@ namespace NasDevice
             {
                 return Error(400, "date_time_configuration", "No time zone " + zone);
             }
-            return Set(c, "date_time_configuration", "system_state", () =>
+            return Set("date_time_configuration", "system_state", () =>
             {
                 s.ClockOffset = (time != null) ? time.Value - NasState.Now : s.ClockOffset;
                 s.Ntp = ntp ?? s.Ntp;
