@@ -177,13 +177,13 @@ namespace BriroTor
                 Changed(this, e);
         }
         /// <summary>
-        /// Only a device that matches a configured type is passed to Results and reported as
-        /// removed.
+        /// When filtering, only a device that matches a configured type is passed to Results and
+        /// reported as removed.
         /// </summary>
         private bool RemoveDevice(TalbeDex.Device device)
         {
             DiscoverableDevice dd = FindMatchingDevice(device.UDN, device.ModelNumber);
-            if (dd == null)
+            if (dd == null && IsFiltering())
                 return false;
             Results.RemoveDevice(device);
             return true;
