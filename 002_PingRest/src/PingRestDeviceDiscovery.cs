@@ -200,8 +200,6 @@ namespace PingRest
 
             List<string> arpIpAddresses = Network.Arp.GetDeviceList().Keys.ToList();
 
-            // Dictionary.Add throws on a duplicate key, so ipList must not hold the same address
-            // twice.
             Dictionary<string, bool> scanIpAddressDictionary = CreateScanIPDictionary(ipList, arpIpAddresses);
             LaunchDiscoveryTasks(scanIpAddressDictionary, blockSize);
         }
@@ -233,7 +231,7 @@ namespace PingRest
             {
                 // Contains is a linear search, so building the map is proportional to the list
                 // sizes multiplied together.
-                scanIpAddressDictionary.Add(ipAddress, arpIpAddresses.Contains(ipAddress));
+                scanIpAddressDictionary[ipAddress] = arpIpAddresses.Contains(ipAddress);
             }
 
             return scanIpAddressDictionary;

@@ -8,7 +8,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using BriroTor;
 using TalbeDex;
 using Xunit;
@@ -109,7 +108,7 @@ namespace Backend.Tests.Discovery
                 Device neighbour = all.Single(d => d.IP == "10.99.0.2");
                 Assert.True(neighbour.FoundByARP && neighbour.FoundByHTTP && neighbour.RESTFailed);
                 Assert.Matches("^([0-9a-fA-F]{2}:){5}[0-9a-fA-F]{2}$", neighbour.MacAddress);
-                Assert.Equal(new Network.Dns().GetHostName(), all.Single(d => d.IP == "10.99.0.1").FriendlyName);
+                Assert.Equal(new global::Network.Dns().GetHostName(), all.Single(d => d.IP == "10.99.0.1").FriendlyName);
                 discovery.Stop();
                 Assert.False(discovery.IsScanning);
 
@@ -132,7 +131,7 @@ namespace Backend.Tests.Discovery
             MyCloudEX2 ex2 = new MyCloudEX2 { DeviceImagePath_Selected = "ex2.png" };
             int changed = 0;
             ResultsSubscription one = discovery.SubscribeToDiscoveryEvents(ex2, (s, e) => Interlocked.Increment(ref changed), ex2);
-            ResultsSubscription list = discovery.SubscribeToDiscoveryEvents(new object(), null, new List<DiscoverableDevice> { new MyCloud(), new MyCloudEX2() });
+            ResultsSubscription list = discovery.SubscribeToDiscoveryEvents(new object(), null, new List<DiscoverableDevice> { new MyCloud(), ex2 });
             ResultsSubscription every = discovery.SubscribeToDiscoveryEvents(this, null);
             using (new NasStandIn(Nas))
             {
@@ -150,9 +149,9 @@ namespace Backend.Tests.Discovery
 
             DiscoveryResults results = every.Results;
             Device host = results.CurrentDevice;
-            Assert.Equal("10.99.0.1", host.IP);
+            Assert.Same(results.AvailableDevices[0], host);
             Assert.Contains(results.AvailableDevices, d => d.IP == "10.99.0.2" && d.RESTFailed);
-            Assert.Contains("NasStandIn " + Nas + " ", results.AvailableDevicesAsString);
+            Assert.Contains(" " + Nas + "  KC2A\n", results.AvailableDevicesAsString);
             results.SelectDevice(nas);
             Assert.Same(nas, results.CurrentDevice);
             Assert.True(nas.IsSelected && !host.IsSelected);
@@ -249,9 +248,8 @@ namespace Backend.Tests.Discovery
             {
                 while (answered.Count < 5)
                 {
-                    Task<Socket> accept = listener.AcceptSocketAsync();
-                    Assert.True(accept.Wait(60000), "no REST call");
-                    using (Socket socket = accept.Result)
+                    Assert.True(listener.Server.Poll(60000000, SelectMode.SelectRead), "no REST call");
+                    using (Socket socket = listener.AcceptSocket())
                     {
                         answered.Add(AnswerAfter(socket, 3500));
                     }

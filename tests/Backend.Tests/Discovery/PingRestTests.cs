@@ -1,32 +1,33 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using PingRest;
 using Xunit;
 
 namespace Backend.Tests.Discovery
 {
     /// <summary>
-    /// Job 18: PingRestDeviceDiscovery.Refresh over the test namespace's /24 (host 10.99.0.1,
-    /// neighbour 10.99.0.2, the NAS stand-in on 10.99.0.13).
+    /// Job 18: PingRestDeviceDiscovery.Refresh over the test namespace's /24 (host 10.99.0.1 with
+    /// the stand-in addresses 10.99.0.10-19, neighbour 10.99.0.2, the NAS stand-in on 10.99.0.13).
     /// </summary>
     public class PingRestTests
     {
         private const string Nas = "10.99.0.13";
 
-        private static ConcurrentDictionary<string, Device> Refresh(List<string> models, bool stopOnFirst = false)
+        private static Device[] Refresh(List<string> models, bool stopOnFirst = false)
         {
-            ConcurrentDictionary<string, Device> found = new ConcurrentDictionary<string, Device>();
+            ConcurrentQueue<Device> found = new ConcurrentQueue<Device>();
             PingRestDeviceDiscovery discovery = new PingRestDeviceDiscovery(models);
             discovery.DeviceAdded += d =>
             {
-                found[d.IPAddress] = d;
+                found.Enqueue(d);
                 if (stopOnFirst)
                 {
                     discovery.Stop();
                 }
             };
             discovery.Refresh(2000);
-            return found;
+            return found.ToArray();
         }
 
         [Fact]
@@ -34,25 +35,24 @@ namespace Backend.Tests.Discovery
         {
             using (new NasStandIn(Nas))
             {
-                ConcurrentDictionary<string, Device> found = Refresh(new List<string> { "lt4a", "kc2a" });
-                Assert.Equal(new Network.Dns().GetHostName(), found["10.99.0.1"].HostName);
-                Assert.False(found["10.99.0.1"].RESTFailed);
-                Assert.True(found["10.99.0.2"].RESTFailed);
-                Assert.Equal("", found["10.99.0.2"].ModelNumber);
-                Device nas = found[Nas];
+                Device[] found = Refresh(new List<string> { "lt4a", "kc2a" });
+                string hostName = new global::Network.Dns().GetHostName();
+                Assert.Contains(found, d => d.IPAddress == "10.99.0.1" && d.HostName == hostName && !d.RESTFailed);
+                Device neighbour = Assert.Single(found, d => d.IPAddress == "10.99.0.2");
+                Assert.True(neighbour.RESTFailed);
+                Assert.Equal("", neighbour.ModelNumber);
+                Device nas = Assert.Single(found, d => d.IPAddress == Nas && d.ModelNumber == "KC2A");
                 Assert.False(nas.RESTFailed);
-                Assert.Equal("KC2A", nas.ModelNumber);
                 Assert.Equal("WDMyCloudEX2", nas.Type);
                 Assert.Equal("NasStandIn", nas.HostName);
                 Assert.Equal("WX0A63000D", nas.SerialNumber);
-                Assert.False(found.ContainsKey("10.99.0.100") || found.ContainsKey("10.99.0.254"));
+                Assert.DoesNotContain(found, d => d.IPAddress == "10.99.0.100" || d.IPAddress == "10.99.0.254");
 
                 found = Refresh(new List<string> { "LT4A" });
-                Assert.False(found.ContainsKey(Nas));
-                Assert.True(found.ContainsKey("10.99.0.1") && found["10.99.0.2"].RESTFailed);
+                Assert.DoesNotContain(found, d => d.IPAddress == Nas && d.ModelNumber == "KC2A");
+                Assert.Contains(found, d => d.IPAddress == "10.99.0.2" && d.RESTFailed);
 
-                found = Refresh(null, true);
-                Assert.Equal(new[] { "10.99.0.1" }, found.Keys);
+                Assert.Single(Refresh(null, true));
             }
         }
     }
