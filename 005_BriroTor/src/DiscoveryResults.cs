@@ -87,7 +87,7 @@ namespace BriroTor
         {
             // Checked before removal so that, if the removed device was current, the selection
             // falls to whatever is first afterwards.
-            bool wasRemovedDeviceCurrent = CurrentDevice.Equals(device);
+            bool wasRemovedDeviceCurrent = Equals(CurrentDevice, device);
             lock (Devices)
             {
                 Devices.Remove(device);

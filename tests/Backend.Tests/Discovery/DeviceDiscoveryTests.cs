@@ -209,6 +209,11 @@ namespace Backend.Tests.Discovery
             Assert.Equal(new[] { "10.99.0.50" }, Ips(every.Results.AvailableDevices));
             Assert.Equal(new[] { "10.99.0.50" }, Ips(filtered.Results.AvailableDevices));
             Assert.Equal(4, first);
+
+            every.Results.ClearDevices();
+            discovery.Finish();
+            Assert.Empty(discovery.AllDevices);
+            Assert.Empty(filtered.Results.AvailableDevices);
         }
 
         /// <summary>
