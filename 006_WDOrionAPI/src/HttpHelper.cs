@@ -31,6 +31,9 @@ namespace WDHttpHelper
 		/// </summary>
 		public LogStringHandler LogString;
 
+		/// <summary>
+		/// Constructor; requests have no timeout until WebRequestTimeout is set.
+		/// </summary>
 		public HttpHelper(KeyValueConfigurationCollection cfg)
 		{
 			WebRequestTimeout = System.Threading.Timeout.Infinite;
@@ -72,11 +75,17 @@ namespace WDHttpHelper
 			return request;
 		}
 
+		/// <summary>
+		/// Returns the response; any failure throws.
+		/// </summary>
 		public HttpWebResponse GetResponse(HttpWebRequest request)
 		{
 			return GetResponse(request, null, false);
 		}
 
+		/// <summary>
+		/// Returns the response, logging its headers when verboseHeaders is set; any failure throws.
+		/// </summary>
 		public HttpWebResponse GetResponse(HttpWebRequest request, bool verboseHeaders, bool verboseBody)
 		{
 			HttpWebResponse response = GetResponse(request, null, verboseBody);
@@ -126,6 +135,9 @@ namespace WDHttpHelper
 			}
 		}
 
+		/// <summary>
+		/// Returns the response body as text; any failure throws.
+		/// </summary>
 		public string GetResponseString(HttpWebRequest request)
 		{
 			using (MemoryStream body = GetResponseBody(request, null, false))

@@ -2981,7 +2981,8 @@ namespace WDOrionAPI
             {
                 header.Append(name);
                 header.Append(": ");
-                header.Append(headers[name] + "\r\n");
+                header.Append(headers[name]);
+                header.Append("\r\n");
             }
 
             header.Append("\r\n");

@@ -19,6 +19,7 @@ namespace WDLog
     {
         private readonly object _Lock = new object();
         private readonly long _MaxSize;
+        private readonly string _FilePath;
 
         /// <summary>
         /// Constructor: WDLog.log under LocalApplicationData\WDLog, at most 16 MB
@@ -49,14 +50,9 @@ namespace WDLog
         public Logger(LogType type, string company, string application, string fileName, string folderPath, int maxSizeInMegabytes)
         {
             Directory.CreateDirectory(folderPath);
-            FilePath = Path.Combine(folderPath, fileName);
+            _FilePath = Path.Combine(folderPath, fileName);
             _MaxSize = maxSizeInMegabytes * 1024L * 1024L;
         }
-
-        /// <summary>
-        /// Full path of the log file
-        /// </summary>
-        public string FilePath { get; private set; }
 
         /// <summary>
         /// Logs a message
@@ -92,13 +88,13 @@ namespace WDLog
             string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " [" + location + "] " + message + Environment.NewLine;
             lock (_Lock)
             {
-                // A full file is moved aside to FilePath.old, so the current file never passes the limit.
-                FileInfo file = new FileInfo(FilePath);
+                // A full file is moved aside to .old, so the current file never passes the limit.
+                FileInfo file = new FileInfo(_FilePath);
                 if (file.Exists && file.Length + System.Text.Encoding.UTF8.GetByteCount(line) > _MaxSize)
                 {
-                    File.Move(FilePath, FilePath + ".old", true);
+                    File.Move(_FilePath, _FilePath + ".old", true);
                 }
-                File.AppendAllText(FilePath, line);
+                File.AppendAllText(_FilePath, line);
             }
         }
     }

@@ -71,10 +71,10 @@ namespace NasDevice
 
         public string Address { get; private set; }
         public string Storage { get; private set; }
-        public string ModelName { get; set; }
-        public string ModelNumber { get; set; }
+        public string ModelName { get; private set; }
+        public string ModelNumber { get; private set; }
         public string HostName { get; set; } = "NasStandIn";
-        public string Manufacturer { get; set; } = "Western Digital Corporation";
+        public string Manufacturer { get; } = "NAS stand-in";
         public string SerialNumber { get; private set; }
         public string MacAddress { get; private set; }
         public string Udn { get; private set; }

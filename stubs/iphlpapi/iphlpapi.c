@@ -16,7 +16,6 @@
 #define MIB_IPNET_TYPE_STATIC 4
 #define NO_ERROR 0
 #define ERROR_NOT_ENOUGH_MEMORY 8
-#define ERROR_INVALID_PARAMETER 87
 #define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_NO_DATA 232
 #define ATF_COM 0x02
@@ -103,23 +102,11 @@ static int ReadRows(MIB_IPNETROW **rows, uint32_t *count)
     return 1;
 }
 
-static int CompareRows(const void *a, const void *b)
-{
-    uint32_t x = ntohl(((const MIB_IPNETROW *)a)->dwAddr);
-    uint32_t y = ntohl(((const MIB_IPNETROW *)b)->dwAddr);
-    return (x > y) - (x < y);
-}
-
-/* Retrieves the IPv4 to physical address mapping table; bOrder sorts it by IP address. */
+/* Retrieves the IPv4 to physical address mapping table, in the order of /proc/net/arp. */
 uint32_t GetIpNetTable(MIB_IPNETTABLE *pIpNetTable, uint32_t *pdwSize, int bOrder)
 {
     MIB_IPNETROW *rows;
     uint32_t count, needed, result = NO_ERROR;
-
-    if (pdwSize == NULL)
-    {
-        return ERROR_INVALID_PARAMETER;
-    }
 
     if (!ReadRows(&rows, &count))
     {
@@ -139,10 +126,6 @@ uint32_t GetIpNetTable(MIB_IPNETTABLE *pIpNetTable, uint32_t *pdwSize, int bOrde
     }
     else
     {
-        if (bOrder)
-        {
-            qsort(rows, count, sizeof(MIB_IPNETROW), CompareRows);
-        }
         pIpNetTable->dwNumEntries = count;
         memcpy(pIpNetTable->table, rows, count * sizeof(MIB_IPNETROW));
     }
