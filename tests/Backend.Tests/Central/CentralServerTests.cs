@@ -50,12 +50,16 @@ namespace Backend.Tests.Central
                     Thread.Sleep(100);
                 }
             }
+            throw new TimeoutException("Central server stand-in did not start");
         }
 
         public void Dispose()
         {
             _Server.StandardInput.Close();
-            _Server.WaitForExit(10000);
+            if (!_Server.WaitForExit(10000))
+            {
+                _Server.Kill();
+            }
             _Server.Dispose();
         }
 

@@ -256,7 +256,7 @@ namespace Backend.Tests.Discovery
                     Assert.True(listener.Server.Poll(60000000, SelectMode.SelectRead), "no REST call");
                     using (Socket socket = listener.AcceptSocket())
                     {
-                        answered.Add(AnswerAfter(socket, 3500));
+                        answered.Add(AnswerAfter(socket, 4000));
                     }
                 }
             }

@@ -56,6 +56,8 @@ namespace Backend.Tests.Network
             global::Network.IPing ping = new global::Network.Ping();
 
             Assert.Equal(IPStatus.Success, ping.Send("10.99.0.2", 2000));
+            // A neighbour entry that earlier scans left failed would answer unreachable at once.
+            System.Diagnostics.Process.Start("ip", "neigh flush to 10.99.0.3").WaitForExit();
             Assert.Equal(IPStatus.TimedOut, ping.Send("10.99.0.3", 500));
         }
 

@@ -13,7 +13,7 @@ namespace Backend.Tests.Network
 {
     public sealed class WirelessAndServiceTests : IDisposable
     {
-        private const string InitScript = "/etc/init.d/backendsvc";
+        private static readonly string InitScript = "/etc/init.d/bsvc" + Environment.ProcessId;
 
         public WirelessAndServiceTests()
         {

@@ -53,7 +53,8 @@ namespace Backend.Tests.Orion
                 Assert.False(string.IsNullOrEmpty(o.GetSystemState().Status));
                 StorageUsage usage = o.GetStorageUsage();
                 Assert.True(usage.Size > 0 && usage.Usage <= usage.Size);
-                o.GetInternetAccess();
+                Assert.True(o.GetInternetAccess(Ip));
+                Assert.False(o.GetInternetAccess());
                 Assert.False(string.IsNullOrEmpty(o.GetOwnerConfiguration().OwnerName));
                 Assert.False(string.IsNullOrEmpty(o.GetDeviceID(Url)));
                 Assert.NotNull(o.GetUpdateCounts().ShareCount);

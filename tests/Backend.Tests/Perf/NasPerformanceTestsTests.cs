@@ -12,29 +12,44 @@ namespace Backend.Tests.Perf
         private const string Address = "10.99.0.14";
 
         /// <summary>
-        /// Runs the built apphost with PublicFolderPath in its copied config set to publicFolder and
-        /// LocalApplicationData in a fresh folder; returns exit code, output, error and that folder.
+        /// Starts the built apphost with LocalApplicationData in a folder that does not exist yet.
+        /// </summary>
+        private static Process Start(string args, string data)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "NasPerformanceTests"), args)
+            {
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+                WorkingDirectory = Path.GetTempPath(),
+            };
+            info.Environment["XDG_DATA_HOME"] = data;
+            return Process.Start(info);
+        }
+
+        /// <summary>
+        /// Runs the apphost with PublicFolderPath in its copied config set to publicFolder (null
+        /// removes the key); returns exit code, output, error and the log folder.
         /// </summary>
         private static (int Exit, string Out, string Err, string Logs) Run(string publicFolder, string args)
         {
             string config = Path.Combine(AppContext.BaseDirectory, "NasPerformanceTests.dll.config");
             string original = File.ReadAllText(config);
             XDocument doc = XDocument.Parse(original);
-            doc.Descendants("add").Single(e => (string)e.Attribute("key") == "PublicFolderPath").SetAttributeValue("value", publicFolder);
+            XElement key = doc.Descendants("add").Single(e => (string)e.Attribute("key") == "PublicFolderPath");
+            if (publicFolder == null)
+            {
+                key.Remove();
+            }
+            else
+            {
+                key.SetAttributeValue("value", publicFolder);
+            }
             doc.Save(config);
             string data = Path.Combine(Path.GetTempPath(), "perf-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(data);
             try
             {
-                ProcessStartInfo info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "NasPerformanceTests"), args)
-                {
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true,
-                    UseShellExecute = false,
-                    WorkingDirectory = data,
-                };
-                info.Environment["XDG_DATA_HOME"] = data;
-                using (Process process = Process.Start(info))
+                using (Process process = Start(args, data))
                 {
                     var err = process.StandardError.ReadToEndAsync();
                     string output = process.StandardOutput.ReadToEnd();
@@ -75,7 +90,7 @@ namespace Backend.Tests.Perf
         }
 
         [Fact]
-        public void FailedTestIsShownAndTheRunGoesOnAndNoAddressGivesUsage()
+        public void FailedTestIsShownAndTheRunGoesOnAndExitCodes()
         {
             string share;
             using (NasStandIn nas = new NasStandIn(Address))
@@ -92,6 +107,20 @@ namespace Backend.Tests.Perf
             run = Run(share, "");
             Assert.Equal(2, run.Exit);
             Assert.Contains("Usage: NasPerformanceTests", run.Err);
+
+            run = Run(null, Address);
+            Assert.Equal(3, run.Exit);
+            Assert.DoesNotContain("Elapsed time", run.Out);
+
+            // A first copy held stopped at its start: the second one finds it.
+            using (Process first = Start(Address, Path.Combine(Path.GetTempPath(), "perf-" + Guid.NewGuid().ToString("N"))))
+            {
+                Process.Start("kill", "-STOP " + first.Id).WaitForExit();
+                run = Run(share, Address);
+                first.Kill();
+                Assert.Equal(1, run.Exit);
+                Assert.Contains("already another instance", run.Err);
+            }
         }
     }
 }

@@ -3,7 +3,7 @@ using System.IO;
 using WDLog;
 using Xunit;
 
-namespace Backend.Tests
+namespace Backend.Tests.Logging
 {
     public class LoggerTests
     {
@@ -15,11 +15,12 @@ namespace Backend.Tests
         [Fact]
         public void LogErrorWritesLocationMessageAndException()
         {
-            Logger logger = new Logger(LogType.FILE_ONLY, "Company", "App", "test.log", NewFolder(), 1);
+            string folder = NewFolder();
+            Logger logger = new Logger(LogType.FILE_ONLY, "Company", "App", "test.log", folder, 1);
             logger.Log("Here", "first message");
             logger.LogError("There", "it failed", new InvalidOperationException("bad state"));
 
-            string text = File.ReadAllText(logger.FilePath);
+            string text = File.ReadAllText(Path.Combine(folder, "test.log"));
             Assert.Contains("[Here] first message", text);
             Assert.Contains("[There] ERROR it failed", text);
             Assert.Contains("bad state", text);
@@ -28,16 +29,17 @@ namespace Backend.Tests
         [Fact]
         public void FileStaysUnderItsSizeLimit()
         {
-            Logger logger = new Logger(LogType.FILE_ONLY, "Company", "App", "big.log", NewFolder(), 1);
+            string file = Path.Combine(NewFolder(), "big.log");
+            Logger logger = new Logger(LogType.FILE_ONLY, "Company", "App", "big.log", Path.GetDirectoryName(file), 1);
             string message = new string('x', 1000);
             for (int i = 0; i < 1500; i++)
             {
                 logger.Log("Loop", message);
             }
 
-            Assert.True(new FileInfo(logger.FilePath).Length <= 1024 * 1024);
-            Assert.True(File.Exists(logger.FilePath + ".old"));
-            Assert.Contains("Loop", File.ReadAllText(logger.FilePath));
+            Assert.True(new FileInfo(file).Length <= 1024 * 1024);
+            Assert.True(File.Exists(file + ".old"));
+            Assert.Contains("Loop", File.ReadAllText(file));
         }
     }
 }
