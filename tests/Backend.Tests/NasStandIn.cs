@@ -17,20 +17,27 @@ namespace Backend.Tests
         {
             Address = address;
             Storage = Path.Combine(Path.GetTempPath(), "nas-" + Guid.NewGuid().ToString("N"));
-            string dll = Path.Combine(AppContext.BaseDirectory, "NasDevice.dll");
-            ProcessStartInfo info = new ProcessStartInfo("dotnet", "\"" + dll + "\" " + address + " \"" + Storage + "\" " + options)
+            _Process = Start("NasDevice.dll", address + " \"" + Storage + "\" " + options, address, 80);
+        }
+
+        /// <summary>
+        /// Starts a stand-in program of the test output and waits until it listens on address:port.
+        /// </summary>
+        internal static Process Start(string dll, string arguments, string address, int port)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, dll) + "\" " + arguments)
             {
                 RedirectStandardInput = true,
                 UseShellExecute = false,
             };
-            _Process = Process.Start(info);
+            Process process = Process.Start(info);
             for (int i = 0; i < 100; i++)
             {
                 try
                 {
-                    using (new TcpClient(address, 80))
+                    using (new TcpClient(address, port))
                     {
-                        return;
+                        return process;
                     }
                 }
                 catch (SocketException)
@@ -38,27 +45,32 @@ namespace Backend.Tests
                     Thread.Sleep(100);
                 }
             }
-            throw new TimeoutException("NAS stand-in did not start on " + address);
+            throw new TimeoutException(dll + " did not start on " + address);
+        }
+
+        /// <summary>
+        /// Closes a stand-in's input so it stops as a device is switched off (SSDP byebye first).
+        /// </summary>
+        internal static void Stop(Process process)
+        {
+            if (!process.HasExited)
+            {
+                process.StandardInput.Close();
+                if (!process.WaitForExit(10000))
+                {
+                    process.Kill();
+                }
+            }
+            process.Dispose();
         }
 
         public string Address { get; private set; }
 
         public string Storage { get; private set; }
 
-        /// <summary>
-        /// Closes its input so it stops as a device is switched off (SSDP byebye first).
-        /// </summary>
         public void Dispose()
         {
-            if (!_Process.HasExited)
-            {
-                _Process.StandardInput.Close();
-                if (!_Process.WaitForExit(10000))
-                {
-                    _Process.Kill();
-                }
-            }
-            _Process.Dispose();
+            Stop(_Process);
         }
     }
 }

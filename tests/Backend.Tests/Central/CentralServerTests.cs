@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Sockets;
-using System.Threading;
 using WDOrionAPI;
 using WDOrionAPI.Serializable;
 using Xunit;
@@ -28,39 +26,13 @@ namespace Backend.Tests.Central
             string certs = Environment.GetEnvironmentVariable("CENTRAL_CERTS");
             string accounts = Path.Combine(certs, "accounts.json");
             File.WriteAllText(accounts, Accounts);
-            string dll = Path.Combine(AppContext.BaseDirectory, "CentralServer.dll");
-            ProcessStartInfo info = new ProcessStartInfo("dotnet", string.Join(" ", "\"" + dll + "\"", "10.99.0.11", accounts,
-                Path.Combine(certs, "central.pem"), Path.Combine(certs, "central.key")))
-            {
-                RedirectStandardInput = true,
-                UseShellExecute = false,
-            };
-            _Server = Process.Start(info);
-            for (int i = 0; i < 100; i++)
-            {
-                try
-                {
-                    using (new TcpClient("10.99.0.11", 443))
-                    {
-                        return;
-                    }
-                }
-                catch (SocketException)
-                {
-                    Thread.Sleep(100);
-                }
-            }
-            throw new TimeoutException("Central server stand-in did not start");
+            _Server = NasStandIn.Start("CentralServer.dll", string.Join(" ", "10.99.0.11", accounts,
+                Path.Combine(certs, "central.pem"), Path.Combine(certs, "central.key")), "10.99.0.11", 443);
         }
 
         public void Dispose()
         {
-            _Server.StandardInput.Close();
-            if (!_Server.WaitForExit(10000))
-            {
-                _Server.Kill();
-            }
-            _Server.Dispose();
+            NasStandIn.Stop(_Server);
         }
 
         [Fact]
