@@ -79,7 +79,7 @@ namespace BriroTor
 
         public override void StopScanning()
         {
-            // The running task still calls OnDiscoveryFinished once Refresh returns.
+            // The running task raises no finished event for a stopped round.
             IsScanning = false;
             _PingRestDeviceDiscovery.Stop();
 
@@ -138,8 +138,11 @@ namespace BriroTor
         private void StartScanning_Task(int restTimeOut)
         {
             _PingRestDeviceDiscovery.Refresh(restTimeOut, 10);
-            // Raised only after Refresh returns, on the task's thread.
-            OnDiscoveryFinished();
+            // Raised only after Refresh returns, on the task's thread, and not for a stopped round.
+            if (IsScanning)
+            {
+                OnDiscoveryFinished();
+            }
         }
     }
 }

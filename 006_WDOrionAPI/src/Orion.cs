@@ -696,6 +696,17 @@ namespace WDOrionAPI
 			}
 			catch (Exception e)
 			{
+				HttpStatusCode status;
+				string response;
+
+				_httpHelper.GetWebExceptionResponse(e, out response, out status);
+
+				if (response.TrimStart().StartsWith("<"))
+				{
+					doc = new XmlDocument() { XmlResolver = null };
+					doc.LoadXml(response);
+				}
+
 				if (doc != null)
 				{
 					XmlNode statusNode = doc.SelectSingleNode("/device_registration/error_message");

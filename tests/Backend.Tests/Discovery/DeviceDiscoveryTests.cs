@@ -259,6 +259,11 @@ namespace Backend.Tests.Discovery
                         answered.Add(AnswerAfter(socket, 4000));
                     }
                 }
+
+                // Stop ends a continuous scan that is left continuous: no further round calls.
+                discovery.Stop();
+                Assert.False(listener.Server.Poll(8000000, SelectMode.SelectRead), "a round started after Stop");
+                Assert.False(discovery.IsScanning);
             }
             finally
             {

@@ -90,6 +90,7 @@ namespace Backend.Tests.Orion
                     Assert.False(o.IsDeviceRegistered());
                     Assert.Throws<ArgumentException>(() => o.RegisterDevice(new List<string>() { "GB", "en", "Ann" }));
                     o.RegisterDevice(new List<string>() { "GB", "en", "Ann", "Lee", "ann@example.com", "1" });
+                    o.RegisterDevice(new List<string>() { "GB", "en", "Ann", "Lee", "ann@example.com", "1" });
                     Assert.True(o.IsDeviceRegistered());
 
                     o.RenameHostname("admin", "", "nas2", "Second NAS");
