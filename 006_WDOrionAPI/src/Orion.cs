@@ -1601,9 +1601,8 @@ namespace WDOrionAPI
 
 			try
 			{
-				// The create goes out as a GET with rest_method=POST. The user name and full name
-				// go into the URL without escaping.
-				string param = "users?" + string.Format("username={0}&fullname={1}&rest_method=POST", userName, fullName);
+				// The create goes out as a GET with rest_method=POST.
+				string param = "users?" + string.Format("username={0}&fullname={1}&rest_method=POST", Uri.EscapeDataString(userName), Uri.EscapeDataString(fullName));
 				param = GetAuthParams(param);
 
 				HttpWebRequest request = _httpHelper.GetRequest(URLToUse, param, verboseBody: true);
@@ -1652,7 +1651,7 @@ namespace WDOrionAPI
 				}
 				parameters.Add("fullname", newFullName);
 
-				string param = string.Format("users/{0}?{1}", currentUsername,_httpHelper.GetParameters(parameters));
+				string param = string.Format("users/{0}?{1}", Uri.EscapeDataString(currentUsername),_httpHelper.GetParameters(parameters));
 				param = GetAuthParams(param);
 
 				HttpWebRequest request = _httpHelper.GetRequest(URLToUse, param, "PUT", verboseBody: true);
@@ -1696,7 +1695,7 @@ namespace WDOrionAPI
             HttpWebRequest request = _httpHelper.GetRequest(URLToUse, param, verboseBody: true);
 
             var listOfShares = _httpHelper.GetResponseObject(request, typeof(ShareNames), verboseBody: true) as ShareNames;
-			shares = listOfShares.ToArray();
+			shares = listOfShares?.ToArray();
 
 			return shares;
 		}
@@ -1740,7 +1739,7 @@ namespace WDOrionAPI
 			parameters.Add("format", "json");
 
 			// Add parameter to header
-			string param = string.Format("shares/{0}?{1}", shareName, _httpHelper.GetParameters(parameters));
+			string param = string.Format("shares/{0}?{1}", Uri.EscapeDataString(shareName), _httpHelper.GetParameters(parameters));
 
 			// Forced credentials are used for share calls, even in cookie mode.
 			param = GetAuthParams(param, true);
@@ -1824,7 +1823,7 @@ namespace WDOrionAPI
 		public void DeleteShare(string name)
 		{
 			// Send the request to delete the share
-			string param = string.Format("shares/{0}", name);
+			string param = string.Format("shares/{0}", Uri.EscapeDataString(name));
 
 			param = GetAuthParams(param, true);
 
@@ -1843,7 +1842,7 @@ namespace WDOrionAPI
 			// Add request parameters to the header
 		    var parameters = new Dictionary<string, string> {{"format", "json"}};
 
-		    string param = string.Format("share_access/{0}?{1}", shareName, _httpHelper.GetParameters(parameters));
+		    string param = string.Format("share_access/{0}?{1}", Uri.EscapeDataString(shareName), _httpHelper.GetParameters(parameters));
 
 		    param = GetAuthParams(param);
 
@@ -1939,7 +1938,7 @@ namespace WDOrionAPI
 			path = SetPath(path);
 
 			// Prepare the count
-			count = Math.Max(count - 1, 0);
+			count = count - 1;
 
 			Dictionary<string, string> parameters = new Dictionary<string, string>();
 
@@ -1949,11 +1948,11 @@ namespace WDOrionAPI
 
 			HttpWebRequest request = _httpHelper.GetRequest(URLToUse, param, verboseBody: true);
 			
-			// When range is 0 and the count was 0 or 1, no Range header is sent and the whole file
-			// is requested.
-			if (count > 0 || range > 0)
+			// When range is 0 and the count was 0, no Range header is sent and the whole file is
+			// requested.
+			if (count >= 0 || range > 0)
 	        {
-				request.AddRange("bytes", range, range + count);
+				request.AddRange("bytes", range, range + Math.Max(count, 0));
 	        }
 
 	        long length = 0;
@@ -3057,9 +3056,9 @@ namespace WDOrionAPI
 	    {
 	        if (!isDisposed)
 	        {
-	            // Logout runs only when logged in and LogoutOnDispose is set. Any exception is
-	            // swallowed, so disposal never throws.
-	            if (LoginSuccess)
+	            // Logout runs only on Dispose, when logged in and LogoutOnDispose is set, never from
+	            // the finalizer. Any exception is swallowed, so disposal never throws.
+	            if (LoginSuccess && isDisposing)
 	            // Attempt to logout
 	            {
 	                try

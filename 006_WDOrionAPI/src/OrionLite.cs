@@ -28,7 +28,7 @@ namespace WDOrionAPI
         #region Properties
 
         public Logger Logger { get; set; }
-        public int Timeout { get; set; }
+        public int Timeout { get; set; } = System.Threading.Timeout.Infinite;
         public string DeviceIPAddress { get; set; }
 
         #endregion

@@ -34,13 +34,13 @@ namespace WDOrionAPI
         }
 
         /// <summary>
-        /// The name and description go into the body unencoded, so characters such as '&amp;' or
-        /// '=' in either value would split or change the form fields.
+        /// The name and description also go into the form body, escaped so that characters such as
+        /// '&amp;' or '=' stay inside their fields.
         /// </summary>
         public override void RenameHostname(string userName, string password, string newName, string newDescription)
         {
             var request = GetRenameHostnameRequest(userName, password, newName, newDescription);
-            string content = string.Format("machine_name={0}&machine_desc={1}", newName, newDescription);
+            string content = string.Format("machine_name={0}&machine_desc={1}", Uri.EscapeDataString(newName ?? string.Empty), Uri.EscapeDataString(newDescription ?? string.Empty));
 
             AddRequestContent(request, content);
 

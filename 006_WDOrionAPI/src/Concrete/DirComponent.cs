@@ -34,8 +34,9 @@ namespace WDOrionAPI.Concrete
             FullPath.Replace("/", System.IO.Path.DirectorySeparatorChar.ToString());
             // On Windows GetDirectoryName returns backslashes, so they are turned back into '/'.
             // "/shares/Public/docs" gives Path "/shares/Public" and Name "docs".
-            Path = System.IO.Path.GetDirectoryName(FullPath).Replace(System.IO.Path.DirectorySeparatorChar.ToString(), "/");
+            Path = System.IO.Path.GetDirectoryName(FullPath)?.Replace(System.IO.Path.DirectorySeparatorChar.ToString(), "/");
             Name = System.IO.Path.GetFileName(FullPath);
+            FullPath = FullPath.TrimEnd('/') + "/";
         }
 
         internal DirComponent(string path, string name, uint created, uint modified)

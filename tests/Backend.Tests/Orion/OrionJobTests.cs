@@ -48,6 +48,7 @@ namespace Backend.Tests.Orion
                 SystemInformation info = o.GetSystemInformation();
                 Assert.False(string.IsNullOrEmpty(info.ModelName));
                 Assert.Equal(info.ModelName, new OrionLiteFactory() { RestCallTimeout = 5000 }.Create(Ip).GetSystemInformation().ModelName);
+                Assert.Equal(info.ModelName, new OrionLite(Ip).GetSystemInformation().ModelName);
                 Assert.Equal(info.SerialNumber, new OrionFactory().Create(Ip).GetSystemInformation().SerialNumber);
                 Assert.NotNull(o.GetFirmwareVersion());
                 Assert.False(string.IsNullOrEmpty(o.GetSystemState().Status));
@@ -93,10 +94,10 @@ namespace Backend.Tests.Orion
                     o.RegisterDevice(new List<string>() { "GB", "en", "Ann", "Lee", "ann@example.com", "1" });
                     Assert.True(o.IsDeviceRegistered());
 
-                    o.RenameHostname("admin", "", "nas2", "Second NAS");
+                    o.RenameHostname("admin", "", "nas2", "Second NAS & more");
                     DeviceDescription description = o.GetDeviceDescription("admin", "");
                     Assert.Equal("nas2", description.MachineName);
-                    Assert.Equal("Second NAS", description.MachineDescription);
+                    Assert.Equal("Second NAS & more", description.MachineDescription);
                     Assert.Equal("nas2", o.GetSystemInformation().HostName);
                     Assert.ThrowsAny<WebException>(() => o.GetDeviceDescription("admin", "wrong"));
                 }
@@ -235,6 +236,8 @@ namespace Backend.Tests.Orion
                 Assert.Contains(o.GetUsers(), u => u.UserName == "admin" && u.IsAdmin);
                 User rob = o.GetUserInfo("rob");
                 Assert.Equal("Robert", rob.FullName);
+                Assert.Equal(Orion.CreateOrRenameUserResult.Successful, o.CreateUser("tom", "Tom & Jerry"));
+                Assert.Equal("Tom & Jerry", o.GetUserInfo("tom").FullName);
                 Assert.False(rob.IsAdmin);
                 Assert.Equal("rob", o.GetUserInfo(rob.UserId).UserName);
             }
@@ -250,8 +253,8 @@ namespace Backend.Tests.Orion
                 o.CreateUser("bob", "Bob");
                 long? shareCount = o.GetUpdateCounts().ShareCount;
 
-                o.CreateShare("Media", "admin", true, "Films");
-                Share media = o.GetShare("Media");
+                o.CreateShare("Media #1", "admin", true, "Films");
+                Share media = o.GetShare("Media #1");
                 Assert.True(media.PublicAccess && media.RemoteAccess);
                 Assert.Equal("Films", media.Description);
                 Assert.True(o.GetUpdateCounts().ShareCount > shareCount);
@@ -266,12 +269,12 @@ namespace Backend.Tests.Orion
                 Assert.Equal("RW", o.GetShare("Bob").ShareAccesses.Single(a => a.UserName == "bob").Access);
 
                 string[] names = o.GetShares().Select(s => s.ShareName).ToArray();
-                Assert.Contains("Media", names);
+                Assert.Contains("Media #1", names);
                 Assert.Contains("Bob", names);
-                o.DeleteShare("Media");
-                o.DeleteShare("Media");
-                Assert.Null(o.GetShare("Media"));
-                Assert.Null(o.GetShareAccess("Media"));
+                o.DeleteShare("Media #1");
+                o.DeleteShare("Media #1");
+                Assert.Null(o.GetShare("Media #1"));
+                Assert.Null(o.GetShareAccess("Media #1"));
             }
         }
 
