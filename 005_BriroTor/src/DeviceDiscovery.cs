@@ -155,7 +155,7 @@ namespace BriroTor
                 device = AddOrUpdateDevice(_AvailableDevices, newDevice);
             }
 
-            foreach (ResultsSubscription client in _Clients)
+            foreach (ResultsSubscription client in Clients)
             {
                 client.AddOrUpdateDevice(device);
             }
@@ -173,7 +173,7 @@ namespace BriroTor
             RemoveDevice(_NewlyDiscoveredDevices, device);
             Device foundDevice = RemoveDevice(_AvailableDevices, device);
 
-            foreach (ResultsSubscription client in _Clients)
+            foreach (ResultsSubscription client in Clients)
             {
                 client.OnDeviceRemoved(foundDevice);
             }
@@ -228,12 +228,12 @@ namespace BriroTor
 
             // Subscribers hear about removals before they hear that the scan finished. The list is
             // empty when nothing changed.
-            foreach (ResultsSubscription client in _Clients)
+            foreach (ResultsSubscription client in Clients)
             {
                 client.OnDevicesRemoved(devicesRemoved);
             }
 
-            foreach (ResultsSubscription client in _Clients)
+            foreach (ResultsSubscription client in Clients)
             {
                 client.OnDiscoveryFinished();
             }
@@ -251,35 +251,59 @@ namespace BriroTor
         /// </summary>
         private ResultsSubscription Subscribe(object subscriber, ResultsSubscription.OnNewResults subscriberHandler, List<DiscoverableDevice> deviceTypes = null)
         {
-            ResultsSubscription contract = FindSubscriptionContract(subscriber);
-
-            if (contract == null)
+            lock (_Clients)
             {
-                contract = new ResultsSubscription(subscriber, subscriberHandler, deviceTypes);
-                _Clients.Add(contract);
-            }
-            else
-            {
-                contract.Subscribe(subscriber, subscriberHandler);
-            }
+                ResultsSubscription contract = FindSubscriptionContract(subscriber);
 
-            return contract;
+                if (contract == null)
+                {
+                    contract = new ResultsSubscription(subscriber, subscriberHandler, deviceTypes);
+                    _Clients.Add(contract);
+                }
+                else
+                {
+                    contract.Subscribe(subscriber, subscriberHandler);
+                }
+
+                return contract;
+            }
         }
 
         private void Unsubscribe(object subscriber)
         {
-            ResultsSubscription list = _Clients.FirstOrDefault(x => x.HasSubscriber(subscriber));
-
-            if (list != null)
+            lock (_Clients)
             {
-                list.Unsubscribe(subscriber);
-                _Clients.Remove(list);
+                ResultsSubscription list = _Clients.FirstOrDefault(x => x.HasSubscriber(subscriber));
+
+                if (list != null)
+                {
+                    list.Unsubscribe(subscriber);
+                    _Clients.Remove(list);
+                }
             }
         }
 
         private ResultsSubscription FindSubscriptionContract(object subscriber)
         {
-            return _Clients.FirstOrDefault(x => x.HasSubscriber(subscriber));
+            lock (_Clients)
+            {
+                return _Clients.FirstOrDefault(x => x.HasSubscriber(subscriber));
+            }
+        }
+
+        /// <summary>
+        /// A copy of the subscriptions taken under their lock, so engine threads can notify them
+        /// while callers subscribe or unsubscribe.
+        /// </summary>
+        private ResultsSubscription[] Clients
+        {
+            get
+            {
+                lock (_Clients)
+                {
+                    return _Clients.ToArray();
+                }
+            }
         }
 
         private Logger Logger { get; set; }

@@ -62,8 +62,9 @@ namespace BriroTor
         }
 
         /// <summary>
-        /// A device that matches an existing entry under Device.EqualserIpAddress is not added a
-        /// second time. Afterwards the first device becomes current if nothing is current yet.
+        /// A device that matches an existing entry under Device.EqualserIpAddress replaces it, and
+        /// stays current if that entry was. Afterwards the first device becomes current if nothing
+        /// is current yet.
         /// </summary>
         public void AddOrUpdateDevice(Device device)
         {
@@ -76,7 +77,11 @@ namespace BriroTor
                 }
                 else
                 {
-                    existingDevice = device;
+                    Devices[Devices.IndexOf(existingDevice)] = device;
+                    if (CurrentDevice == existingDevice)
+                    {
+                        SelectDevice(device);
+                    }
                 }
             }
 

@@ -161,11 +161,11 @@ namespace BriroTor
             return (dd!=null);
         }
         /// <summary>
-        /// Case-insensitive and culture-sensitive. Two nulls compare as equal.
+        /// Case-insensitive and culture-sensitive. An empty or null value matches nothing.
         /// </summary>
         private bool IsStringsMatch(String a, String b)
         {
-            return (String.Compare(a, b, true) == 0);
+            return (!String.IsNullOrEmpty(a) && String.Compare(a, b, true) == 0);
         }
         private bool IsFiltering()
         {

@@ -214,6 +214,43 @@ namespace Backend.Tests.Discovery
             discovery.Finish();
             Assert.Empty(discovery.AllDevices);
             Assert.Empty(filtered.Results.AvailableDevices);
+
+            DiscoveryResults results = new DiscoveryResults();
+            results.AddOrUpdateDevice(new Device { IP = "10.99.0.50", FriendlyName = "old" });
+            Device renamed = new Device { IP = "10.99.0.50", FriendlyName = "new" };
+            results.AddOrUpdateDevice(renamed);
+            Assert.Same(renamed, Assert.Single(results.AvailableDevices));
+            Assert.Same(renamed, results.CurrentDevice);
+        }
+
+        [Fact]
+        public void SubscribingWhileAnEngineReportsDevices()
+        {
+            Fed discovery = new Fed();
+            bool subscribing = true;
+            Exception failure = null;
+            Thread engine = new Thread(() =>
+            {
+                try
+                {
+                    while (Volatile.Read(ref subscribing))
+                    {
+                        discovery.Add(new Device { IP = "10.99.0.50" });
+                    }
+                }
+                catch (Exception e)
+                {
+                    failure = e;
+                }
+            });
+            engine.Start();
+            for (int i = 0; i < 500 && failure == null; i++)
+            {
+                discovery.SubscribeToDiscoveryEvents(new object(), null);
+            }
+            Volatile.Write(ref subscribing, false);
+            engine.Join();
+            Assert.Null(failure);
         }
 
         /// <summary>
