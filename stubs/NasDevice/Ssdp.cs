@@ -137,8 +137,8 @@ namespace NasDevice
                     {
                         if (st == "ssdp:all" || st == target)
                         {
-                            string message = "HTTP/1.1 200 OK\r\nCACHE-CONTROL: max-age=1800\r\nEXT:\r\nLOCATION: " + Location +
-                                "\r\nSERVER: Linux UPnP/1.0 NasDevice/1.0\r\nST: " + target + "\r\nUSN: " + Usn(target) + "\r\n\r\n";
+                            string message = "HTTP/1.1 200 OK\r\nCACHE-CONTROL: max-age=1800\r\nEXT:\r\nST: " + target + "\r\nLOCATION: " + Location +
+                                "\r\nSERVER: Linux UPnP/1.0 NasDevice/1.0\r\nUSN: " + Usn(target) + "\r\n\r\n";
                             _Sender.SendTo(Encoding.ASCII.GetBytes(message), from);
                         }
                     }

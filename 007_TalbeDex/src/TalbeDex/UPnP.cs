@@ -42,6 +42,7 @@ namespace TalbeDex
 
         private System.Net.EndPoint R_Ep;
         private UPNPLib.UPnPDeviceFinder _FallbackFinder = null;
+        private Socket _MonitorSocket;
 
         SortedList<String> _WorkingSet = new SortedList<String>();
         byte[] MainBuffer = new byte[4096];
@@ -53,7 +54,7 @@ namespace TalbeDex
         {
             get
             {
-                return IncludeDeviceTypes.ToArray<string>();
+                return IncludeDeviceTypes?.ToArray<string>();
             }
             set
             {
@@ -66,7 +67,10 @@ namespace TalbeDex
             // Cleanup for the repeat of discovery
             this.IsCancelRequestPending = false;
 
-            this._WorkingSet.Clear();
+            lock (_WorkingSet)
+            {
+                this._WorkingSet.Clear();
+            }
 
             // First, do the M-SEARCH discovery
             if (doMSearch && !this.IsCancelRequestPending)
@@ -169,16 +173,26 @@ namespace TalbeDex
                         {
                             if (added)
                             {
-                                bool exists = IsInWorkingSet(loc);
-
-                                if (!exists)
+                                lock (_WorkingSet)
                                 {
-                                    this._WorkingSet.InsertSorted(loc);
-                                    Task.Factory.StartNew(() => this.IdentifyDeviceTask(this, loc), TaskCreationOptions.PreferFairness);
+                                    bool exists = IsInWorkingSet(loc);
+
+                                    if (!exists)
+                                    {
+                                        this._WorkingSet.InsertSorted(loc);
+                                        Task.Factory.StartNew(() => this.IdentifyDeviceTask(this, loc), TaskCreationOptions.PreferFairness);
+                                    }
                                 }
                             }
                             else
                             {
+                                // A byebye has no location, so the entries of the sender's address
+                                // go, and its next alive adds the device again.
+                                string sender = ((IPEndPoint)R_Ep).Address.ToString();
+                                lock (_WorkingSet)
+                                {
+                                    this._WorkingSet.RemoveAll(s => s == sender || (Uri.TryCreate(s, UriKind.Absolute, out Uri uri) && uri.Host == sender));
+                                }
                                 this.OnDeviceRemoved(device);
                             }
                         }
@@ -199,8 +213,14 @@ namespace TalbeDex
         //
         public void MonitorBroadcast()
         {
+            // A second call closes the socket of the first.
+            if (_MonitorSocket != null)
+            {
+                _MonitorSocket.Close();
+            }
+
             // init ipv4 socket
-            Socket newSock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            Socket newSock = _MonitorSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             newSock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 
             foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces())
@@ -304,10 +324,7 @@ namespace TalbeDex
                                     st = line.Substring(3).Trim();
 
                                     // Only the configured device types are handled.
-                                    if (!this.IsMatchingDevice(st)) break;
-
-                                    isMatching = true; ;
-                                    break;
+                                    isMatching = this.IsMatchingDevice(st);
                                 }
                             }
                         }
@@ -320,14 +337,17 @@ namespace TalbeDex
                         {
                             if (isMatching)
                             {
-                                bool exists = IsInWorkingSet(address);
-
-                                if (!exists)
+                                lock (_WorkingSet)
                                 {
-                                    this._WorkingSet.InsertSorted(address);
-                                    Task task = Task.Factory.StartNew(() => this.IdentifyDeviceTask(this, address), TaskCreationOptions.PreferFairness);
+                                    bool exists = IsInWorkingSet(address);
 
-                                    tasks.Add(task);
+                                    if (!exists)
+                                    {
+                                        this._WorkingSet.InsertSorted(address);
+                                        Task task = Task.Factory.StartNew(() => this.IdentifyDeviceTask(this, address), TaskCreationOptions.PreferFairness);
+
+                                        tasks.Add(task);
+                                    }
                                 }
                             }
                         }
@@ -396,16 +416,20 @@ namespace TalbeDex
 
                         if (this.IsMatchingDevice(found.Type))
                         {
-                            // Not all the devices return UDN. So, go with IP addresses.
+                            // Not all the devices return UDN. So, go with IP addresses, and with the
+                            // description URL that M-SEARCH keeps.
 
                             Device device = new Device(found);
 
-                            bool exists = IsInWorkingSet(device.IP);
-
-                            if (!exists)
+                            lock (_WorkingSet)
                             {
-                                this._WorkingSet.InsertSorted(device.IP);
-                                this.OnDeviceAdded(device);
+                                bool exists = IsInWorkingSet(device.IP) || IsInWorkingSet(device.DocumentURL);
+
+                                if (!exists)
+                                {
+                                    this._WorkingSet.InsertSorted(device.IP);
+                                    this.OnDeviceAdded(device);
+                                }
                             }
                         }
                     }

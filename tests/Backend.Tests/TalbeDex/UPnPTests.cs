@@ -56,6 +56,8 @@ namespace Backend.Tests.TalbeDex
                 Assert.Single(found);
                 AssertStandIn(found[0]);
                 Assert.True(finished);
+
+                Assert.Single(Refresh(new UPnP { IncludeDeviceTypes = new List<string> { Ex2Type } }, true, true, out finished));
             }
         }
 
@@ -93,6 +95,12 @@ namespace Backend.Tests.TalbeDex
             Assert.True(removedEvent.Wait(10000));
             Assert.Equal(Udn, removed.UDN);
             Assert.True(Device.EqualserIpAddress.Equals(added, removed));
+
+            addedEvent.Reset();
+            using (new NasStandIn(Address, "--ssdp"))
+            {
+                Assert.True(addedEvent.Wait(10000));
+            }
             upnp.Stop();
         }
 
