@@ -39,6 +39,7 @@ namespace Network
         private const int MIB_IPNET_TYPE_DYNAMIC = 3;
         private const int MIB_IPNET_TYPE_STATIC = 4;
         private const int ERROR_INSUFFICIENT_BUFFER = 122;
+        private const int ERROR_NO_DATA = 232;
 
         [DllImport("IpHlpApi.dll")]
         [return: MarshalAs(UnmanagedType.U4)]
@@ -64,7 +65,11 @@ namespace Network
             // ERROR_INSUFFICIENT_BUFFER and fills bytesNeeded.
             int result = GetIpNetTable(IntPtr.Zero, ref bytesNeeded, false);
 
-            // Any other result, including an empty table answer, is raised as a Win32Exception.
+            // An empty table gives an empty list; any other result is raised as a Win32Exception.
+            if (result == ERROR_NO_DATA)
+            {
+                return ipDeviceList;
+            }
             if (result != ERROR_INSUFFICIENT_BUFFER)
             {
                 throw new Win32Exception(result);
@@ -102,9 +107,8 @@ namespace Network
                     {
                         string ipAddress = IpAddressDwordToString(row.dwAddr);
                         string macAddr = MacAddressBytesToString(row.bPhysAddr, row.dwPhysAddrLen);
-                        // Add throws on a duplicate IP key, so two dynamic rows with the same
-                        // address would end the whole call.
-                        ipDeviceList.Add(ipAddress, macAddr);
+                        // An address on two interfaces keeps the MAC of its first row.
+                        ipDeviceList.TryAdd(ipAddress, macAddr);
                     }
                 }
 

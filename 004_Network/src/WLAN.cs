@@ -85,9 +85,8 @@ namespace Network
                 {
                     WlanConnectionAttributes currConnection = wLanInterface.CurrentConnection;
 
-                    // The SSID is taken from the profile name, which can differ from the broadcast
-                    // SSID used in the match below.
-                    wlanProperties.SSID = currConnection.profileName;
+                    // The SSID is the associated network's, as the available networks below report it.
+                    wlanProperties.SSID = FormatSSID(currConnection.wlanAssociationAttributes.dot11Ssid);
 
                     // Rates are in kbit/s and divided by 1000 with integer division, so 54000
                     // gives "54" Mbit/s, as transmit/receive.
@@ -102,8 +101,8 @@ namespace Network
                     {
                         var networkSSID = FormatSSID(network.dot11Ssid);
 
-                        // The first available network whose SSID matches the profile name,
-                        // ignoring case, supplies security and signal.
+                        // The first available network whose SSID matches, ignoring case, supplies
+                        // security and signal.
                         if (string.Compare(wlanProperties.SSID, networkSSID, true) == 0)
                         {
                             wlanProperties.Security = (network.securityEnabled) ? GetStringForSecurity(network.dot11DefaultAuthAlgorithm) : "Open";

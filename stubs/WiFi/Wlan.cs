@@ -29,6 +29,7 @@ namespace WiFi.Wlan
 
     public struct WlanAssociationAttributes
     {
+        public Dot11Ssid dot11Ssid;
         /// <summary>
         /// Transmit and receive rates in kbit/s.
         /// </summary>
@@ -39,7 +40,6 @@ namespace WiFi.Wlan
     public struct WlanConnectionAttributes
     {
         public WlanInterfaceState isState;
-        public string profileName;
         public WlanAssociationAttributes wlanAssociationAttributes;
     }
 

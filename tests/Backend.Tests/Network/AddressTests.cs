@@ -67,16 +67,36 @@ namespace Backend.Tests.Network
             new global::Network.Ping().Send("10.99.0.2", 2000);
             new global::Network.Ping().Send("10.99.0.4", 200);
             string[] neighbour = File.ReadAllLines("/proc/net/arp").First(o => o.StartsWith("10.99.0.2 ")).Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            using (var ip = System.Diagnostics.Process.Start("ip", "neigh replace 10.99.0.5 lladdr 02:00:00:00:00:05 nud permanent dev " + neighbour[5]))
-            {
-                ip.WaitForExit();
-            }
+            Ip("neigh replace 10.99.0.5 lladdr 02:00:00:00:00:05 nud permanent dev " + neighbour[5]);
+            // 10.99.0.6 is a neighbour on two interfaces.
+            Ip("link add arpdup0 type veth peer name arpdup1");
+            Ip("link set arpdup0 up");
+            Ip("neigh replace 10.99.0.6 lladdr 02:00:00:00:00:06 nud reachable dev arpdup0");
+            Ip("neigh replace 10.99.0.6 lladdr 02:00:00:00:00:16 nud reachable dev " + neighbour[5]);
 
-            Dictionary<string, string> devices = Arp.GetDeviceList();
+            Dictionary<string, string> devices;
+            try
+            {
+                devices = Arp.GetDeviceList();
+            }
+            finally
+            {
+                Ip("link del arpdup0");
+                Ip("neigh del 10.99.0.6 dev " + neighbour[5]);
+            }
 
             Assert.Equal(neighbour[3].ToUpperInvariant(), devices["10.99.0.2"]);
             Assert.DoesNotContain("10.99.0.4", devices.Keys);
             Assert.DoesNotContain("10.99.0.5", devices.Keys);
+            Assert.Contains("10.99.0.6", devices.Keys);
+        }
+
+        private static void Ip(string arguments)
+        {
+            using (var ip = System.Diagnostics.Process.Start("ip", arguments))
+            {
+                ip.WaitForExit();
+            }
         }
 
         [Fact]

@@ -36,7 +36,8 @@ namespace Backend.Tests.Network
 
         private static WLAN.Properties Registered(WlanInterfaceState state, params WlanAvailableNetwork[] networks)
         {
-            var connection = new WlanConnectionAttributes { isState = state, profileName = "Home" };
+            var connection = new WlanConnectionAttributes { isState = state };
+            connection.wlanAssociationAttributes.dot11Ssid = Available("Home", false, 0, 0).dot11Ssid;
             connection.wlanAssociationAttributes.txRate = 54000;
             connection.wlanAssociationAttributes.rxRate = 27999;
             string guid = Guid.NewGuid().ToString("B");
