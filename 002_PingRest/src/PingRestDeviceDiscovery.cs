@@ -420,11 +420,11 @@ namespace PingRest
         {
             // Checked again here so nothing is reported once Stop has been called, even for
             // results that came in before that.
-            if (!IsCancelRequestPending && DeviceAdded != null)
+            if (!IsCancelRequestPending)
             {
                 // Handler exceptions from task threads are caught by the empty catch in
                 // DoDiscovery and so are lost.
-                DeviceAdded(device);
+                DeviceAdded?.Invoke(device);
             }           
         }
     }

@@ -173,8 +173,7 @@ namespace BriroTor
         }
         private void OnChanged(EventArgs e)
         {
-            if (Changed != null)
-                Changed(this, e);
+            Changed?.Invoke(this, e);
         }
         /// <summary>
         /// When filtering, only a device that matches a configured type is passed to Results and

@@ -91,17 +91,17 @@ namespace TalbeDex
 
         private void OnDeviceAdded(Device device)
         {
-            if (!this.IsCancelRequestPending && DeviceAdded != null) DeviceAdded(device);
+            if (!this.IsCancelRequestPending) DeviceAdded?.Invoke(device);
         }
 
         private void OnDeviceRemoved(Device device)
         {
-            if (!this.IsCancelRequestPending && DeviceRemoved != null) DeviceRemoved(device);
+            if (!this.IsCancelRequestPending) DeviceRemoved?.Invoke(device);
         }
 
         private void OnDiscoveryFinished()
         {
-            if (!this.IsCancelRequestPending && DiscoveryFinished != null) DiscoveryFinished();
+            if (!this.IsCancelRequestPending) DiscoveryFinished?.Invoke();
         }
 
         // Event when a datagram is received
