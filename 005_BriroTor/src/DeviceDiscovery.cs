@@ -285,10 +285,7 @@ namespace BriroTor
 
         private ResultsSubscription FindSubscriptionContract(object subscriber)
         {
-            lock (_Clients)
-            {
-                return _Clients.FirstOrDefault(x => x.HasSubscriber(subscriber));
-            }
+            return _Clients.FirstOrDefault(x => x.HasSubscriber(subscriber));
         }
 
         /// <summary>
