@@ -132,8 +132,7 @@ namespace Network
             // Masking through uint avoids sign extension when the top octet is 128 or more.
             ipBytes[3] = (byte)(((uint)ip & 0xFF000000) >> 24);
 
-            string ipString = string.Format(@"{0}.{1}.{2}.{3}", ipBytes[0], ipBytes[1], ipBytes[2], ipBytes[3]);
-            return ipString;
+            return string.Format(@"{0}.{1}.{2}.{3}", ipBytes[0], ipBytes[1], ipBytes[2], ipBytes[3]);
         }
 
         /// <summary>

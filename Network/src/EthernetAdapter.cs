@@ -31,7 +31,7 @@ namespace Network
         }
 
         /// <summary>
-        /// WirelessName is never set by the code shown, so it stays empty.
+        /// WirelessName is never set, so it stays empty.
         /// </summary>
         public string WirelessName = "";
         public string WirelessSSID = "";

@@ -77,8 +77,6 @@ namespace Network
             {
                 WiFi.WlanClient client = new WiFi.WlanClient();
 
-                var wInterfaces = client.Interfaces;
-
                 WiFi.WlanClient.WlanInterface wLanInterface = client.Interface(guid);
 
                 if (wLanInterface != null)
