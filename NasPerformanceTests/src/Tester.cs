@@ -22,7 +22,7 @@ namespace NasPerformanceTests
             this.Logger = logger;
 
             // Build tests to run.
-            List<ITest> lt = new List<ITest>
+            List<ITest> testList = new List<ITest>
                 {
                     Tests.LargeFileWriteReadTest, 
                     Tests.SmallFileWriteReadTest, 
@@ -32,14 +32,14 @@ namespace NasPerformanceTests
                 };
 
             // Enable all tests
-            foreach (ITest t in lt)
+            foreach (ITest t in testList)
             {
                 // Each listed test is enabled here unconditionally.
                 t.IsEnabled = true;
             }
 
             // Make Test Class
-            this.Tests = new Tests(lt);
+            this.Tests = new Tests(testList);
 
             // Settings are copied from configuration once, at construction, so later edits to the
             // configuration do not reach this instance.
