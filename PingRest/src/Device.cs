@@ -10,11 +10,11 @@ namespace PingRest
         /// <summary>
         /// Constructor
         /// </summary>
-        /// <param name="iPAddress">IP Address</param>
+        /// <param name="ipAddress">IP Address</param>
         /// <param name="restSysInfo">REST system information</param>
-        public Device(string iPAddress, WDOrionAPI.Serializable.SystemInformation restSysInfo)
+        public Device(string ipAddress, WDOrionAPI.Serializable.SystemInformation restSysInfo)
         {
-            _IPAddress = iPAddress;
+            _IPAddress = ipAddress;
             _RestSysInfo = restSysInfo;
         }
 

@@ -367,7 +367,6 @@ namespace PingRest
         /// <returns>True indicates ping success, false otherwise</returns>
         private bool PingHost(string ipAddress)
         {
-            bool success = false;
             try
             {
                 // 100 ms ping timeout; hosts that answer more slowly count as absent.
@@ -378,7 +377,7 @@ namespace PingRest
             {
             }
 
-            return success;
+            return false;
         }
 
         /// <summary>
