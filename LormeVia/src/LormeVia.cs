@@ -1046,14 +1046,14 @@ namespace LormeVia
                 // upper case only, for example "de-DE" is looked up as 'DE-DE'.
                 string xPath = string.Format("/tmx/body/tu[@tuid='{0}']/tuv[@xml:lang='{1}']/seg", tuid, locale.ToUpper()); // LOCALE == FOLDERNAME.toUpper()
                 XPathNavigator nav = xmlDataProvider.Document.CreateNavigator();
-                XPathExpression xpath3 = nav.Compile(xPath);
+                XPathExpression compiledXPath = nav.Compile(xPath);
                 // The "xml" prefix must be bound to the XML namespace through a context, or the
                 // @xml:lang test fails to compile; both the first query and the English fallback
                 // query use this context.
                 XmlNamespaceManager ns = new XmlNamespaceManager(nav.NameTable);
                 ns.AddNamespace("xml", "http://www.w3.org/XML/1998/namespace");
-                xpath3.SetContext(ns);
-                XPathNavigator xPathNavigator = nav.SelectSingleNode(xpath3);
+                compiledXPath.SetContext(ns);
+                XPathNavigator xPathNavigator = nav.SelectSingleNode(compiledXPath);
                 if (xPathNavigator != null)
                 {
                     finalString = xPathNavigator.Value;
@@ -1064,9 +1064,9 @@ namespace LormeVia
                 if (UseEnglishIfKeyNotFound && string.IsNullOrEmpty(finalString))
                 {
                     xPath = string.Format("/tmx/body/tu[@tuid='{0}']/tuv[@xml:lang='EN-US']/seg", tuid);
-                    xpath3 = nav.Compile(xPath);
-                    xpath3.SetContext(ns);
-                    xPathNavigator = nav.SelectSingleNode(xpath3);
+                    compiledXPath = nav.Compile(xPath);
+                    compiledXPath.SetContext(ns);
+                    xPathNavigator = nav.SelectSingleNode(compiledXPath);
                     if (xPathNavigator != null)
                         finalString = xPathNavigator.Value;
 
