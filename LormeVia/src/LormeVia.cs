@@ -248,7 +248,7 @@ namespace LormeVia
         static extern IntPtr LocalFree(IntPtr hMem);
 
         [DllImport("kernel32.dll")]  // GetUserGEOID
-        static extern int GetUserGeoID(int geoId);
+        static extern int GetUserGeoID(int geoClass);
 
         [DllImport("kernel32.dll")] // GetUserDefaultLCID
         static extern int GetUserDefaultLCID();
