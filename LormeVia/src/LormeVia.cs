@@ -617,8 +617,8 @@ namespace LormeVia
             string c = name;
             try
             {
-                string s3 = c.Substring(0, 3).ToLower();
-                switch (s3)
+                string prefix = c.Substring(0, 3).ToLower();
+                switch (prefix)
                 {
                     case "de-":
                         c = "de-DE";
