@@ -799,7 +799,7 @@ namespace LormeVia
 
                 message = Marshal.PtrToStringUni(ppMessageBuffer);
 
-                IntPtr ret = LocalFree(ppMessageBuffer);
+                LocalFree(ppMessageBuffer);
             }
             catch (Exception e) { Console.WriteLine(e.ToString()); }
             // System messages end with a line break, which this trims.
