@@ -273,12 +273,12 @@ namespace BriroTor
         {
             lock (_Clients)
             {
-                ResultsSubscription list = _Clients.FirstOrDefault(x => x.HasSubscriber(subscriber));
+                ResultsSubscription contract = _Clients.FirstOrDefault(x => x.HasSubscriber(subscriber));
 
-                if (list != null)
+                if (contract != null)
                 {
-                    list.Unsubscribe(subscriber);
-                    _Clients.Remove(list);
+                    contract.Unsubscribe(subscriber);
+                    _Clients.Remove(contract);
                 }
             }
         }
