@@ -479,8 +479,7 @@ namespace BriroTor
         /// </summary>
         private Device FindDevice(List<Device> deviceList, Device searchDevice)
         {
-            Device device = deviceList.Find(d => Device.EqualserIpAddress.Equals(d, searchDevice));
-            return device;
+            return deviceList.Find(d => Device.EqualserIpAddress.Equals(d, searchDevice));
         }
     }
 }
