@@ -62,8 +62,7 @@ namespace BriroTor
         }
         public bool HasSubscriber(object subscriber)
         {
-            OnNewResults subHandler;
-            return (Subscribers.TryGetValue(subscriber, out subHandler));
+            return (Subscribers.TryGetValue(subscriber, out _));
         }
         /// <summary>
         /// The subscriber must have subscribed before, or the dictionary indexer throws
