@@ -8,7 +8,7 @@ namespace BriroTor
 {
     /// <summary>
     /// Aggregates what the configured engines report. Devices are matched by IP address
-    /// (Device.EqualserIpAddress), so one device reported by several engines becomes a single
+    /// (Device.IpAddressEqualityComparer), so one device reported by several engines becomes a single
     /// merged entry.
     /// </summary>
     public class DeviceDiscovery
@@ -405,7 +405,7 @@ namespace BriroTor
         {
             foreach (Device dev in newList)
             {
-                if (!currentList.Contains(dev, Device.EqualserIpAddress))
+                if (!currentList.Contains(dev, Device.IpAddressEqualityComparer))
                 {
                     added.Add(dev);
                 }
@@ -413,7 +413,7 @@ namespace BriroTor
 
             foreach (Device dev in currentList)
             {
-                if (!newList.Contains(dev, Device.EqualserIpAddress))
+                if (!newList.Contains(dev, Device.IpAddressEqualityComparer))
                 {
                     removed.Add(dev);
                 }
@@ -479,7 +479,7 @@ namespace BriroTor
         /// </summary>
         private Device FindDevice(List<Device> deviceList, Device searchDevice)
         {
-            return deviceList.Find(d => Device.EqualserIpAddress.Equals(d, searchDevice));
+            return deviceList.Find(d => Device.IpAddressEqualityComparer.Equals(d, searchDevice));
         }
     }
 }

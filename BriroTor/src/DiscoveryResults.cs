@@ -62,7 +62,7 @@ namespace BriroTor
         }
 
         /// <summary>
-        /// A device that matches an existing entry under Device.EqualserIpAddress replaces it, and
+        /// A device that matches an existing entry under Device.IpAddressEqualityComparer replaces it, and
         /// stays current if that entry was. Afterwards the first device becomes current if nothing
         /// is current yet.
         /// </summary>
@@ -70,7 +70,7 @@ namespace BriroTor
         {
             lock (Devices)
             {
-                var existingDevice = Devices.Find(d => Device.EqualserIpAddress.Equals(d, device));
+                var existingDevice = Devices.Find(d => Device.IpAddressEqualityComparer.Equals(d, device));
                 if (existingDevice == null)
                 {
                     Devices.Add(device);

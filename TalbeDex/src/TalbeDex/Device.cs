@@ -123,9 +123,9 @@ namespace TalbeDex
         /// <summary>
         /// Same device when the IP addresses are equal; a device without an address matches by UDN
         /// </summary>
-        public static IEqualityComparer<Device> EqualserIpAddress
+        public static IEqualityComparer<Device> IpAddressEqualityComparer
         {
-            get { return _EqualserIpAddress; }
+            get { return _IpAddressEqualityComparer; }
         }
 
         /// <summary>
@@ -136,7 +136,7 @@ namespace TalbeDex
             return (device == null) ? null : (Device)device.MemberwiseClone();
         }
 
-        private static readonly IEqualityComparer<Device> _EqualserIpAddress = new IpAddressComparer();
+        private static readonly IEqualityComparer<Device> _IpAddressEqualityComparer = new IpAddressComparer();
 
         private static string Field(XmlElement device, string name)
         {

@@ -94,7 +94,7 @@ namespace Backend.Tests.TalbeDex
             nas.Dispose();
             Assert.True(removedEvent.Wait(10000));
             Assert.Equal(Udn, removed.UDN);
-            Assert.True(Device.EqualserIpAddress.Equals(added, removed));
+            Assert.True(Device.IpAddressEqualityComparer.Equals(added, removed));
 
             addedEvent.Reset();
             using (new NasStandIn(Address, "--ssdp"))
@@ -121,11 +121,11 @@ namespace Backend.Tests.TalbeDex
         public void DevicesMatchByIPOrWithoutIPByUdnAndCloneCopies()
         {
             Device a = new Device { IP = "10.99.0.5", UDN = "uuid:1" };
-            Assert.True(Device.EqualserIpAddress.Equals(a, new Device { IP = "10.99.0.5", UDN = "uuid:2" }));
-            Assert.False(Device.EqualserIpAddress.Equals(a, new Device { IP = "10.99.0.6", UDN = "uuid:1" }));
-            Assert.True(Device.EqualserIpAddress.Equals(new Device("uuid:1::upnp:rootdevice"), a));
-            Assert.False(Device.EqualserIpAddress.Equals(new Device("uuid:2"), a));
-            Assert.False(Device.EqualserIpAddress.Equals(new Device(), new Device()));
+            Assert.True(Device.IpAddressEqualityComparer.Equals(a, new Device { IP = "10.99.0.5", UDN = "uuid:2" }));
+            Assert.False(Device.IpAddressEqualityComparer.Equals(a, new Device { IP = "10.99.0.6", UDN = "uuid:1" }));
+            Assert.True(Device.IpAddressEqualityComparer.Equals(new Device("uuid:1::upnp:rootdevice"), a));
+            Assert.False(Device.IpAddressEqualityComparer.Equals(new Device("uuid:2"), a));
+            Assert.False(Device.IpAddressEqualityComparer.Equals(new Device(), new Device()));
 
             Device copy = Device.Clone(a);
             Assert.NotSame(a, copy);
