@@ -40,7 +40,7 @@ namespace TalbeDex
         public delegate void DeviceRemovedDelegate(Device device);
         public delegate void DiscoveryFinishedDelegate();
 
-        private System.Net.EndPoint R_Ep;
+        private System.Net.EndPoint _RemoteEndPoint;
         private UPNPLib.UPnPDeviceFinder _FallbackFinder = null;
         private Socket _MonitorSocket;
 
@@ -115,7 +115,7 @@ namespace TalbeDex
 
                 try
                 {
-                    int bytes = soc.EndReceiveFrom(result, ref R_Ep);
+                    int bytes = soc.EndReceiveFrom(result, ref _RemoteEndPoint);
 
                     string recMessage = Encoding.ASCII.GetString(MainBuffer, 0, bytes);
 
@@ -188,7 +188,7 @@ namespace TalbeDex
                             {
                                 // A byebye has no location, so the entries of the sender's address
                                 // go, and its next alive adds the device again.
-                                string sender = ((IPEndPoint)R_Ep).Address.ToString();
+                                string sender = ((IPEndPoint)_RemoteEndPoint).Address.ToString();
                                 lock (_WorkingSet)
                                 {
                                     this._WorkingSet.RemoveAll(s => s == sender || (Uri.TryCreate(s, UriKind.Absolute, out Uri uri) && uri.Host == sender));
@@ -200,7 +200,7 @@ namespace TalbeDex
                 }
                 finally
                 {
-                    soc.BeginReceiveFrom(MainBuffer, 0, 4096, SocketFlags.None, ref R_Ep, new AsyncCallback(HandleReceive), param);
+                    soc.BeginReceiveFrom(MainBuffer, 0, 4096, SocketFlags.None, ref _RemoteEndPoint, new AsyncCallback(HandleReceive), param);
                 }
             }
             catch (Exception ex)
@@ -236,13 +236,13 @@ namespace TalbeDex
                         var ipProperties = ni.GetIPProperties();
 
                         // Find the v4 address
-                        foreach (var ipProbe in ipProperties.UnicastAddresses)
+                        foreach (var unicastAddress in ipProperties.UnicastAddresses)
                         {
-                            if (ipProbe.Address.AddressFamily == AddressFamily.InterNetwork)
+                            if (unicastAddress.Address.AddressFamily == AddressFamily.InterNetwork)
                            {
                                 try
                                 {
-                                    newSock.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(IPAddress.Parse("239.255.255.250"), ipProbe.Address));
+                                    newSock.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(IPAddress.Parse("239.255.255.250"), unicastAddress.Address));
                                     break;
                                 }
                                 catch (Exception e)
@@ -261,13 +261,13 @@ namespace TalbeDex
 
             // bind socket
             //
-            IPEndPoint socket = new IPEndPoint(System.Net.IPAddress.Any, 1900);
-            newSock.Bind(socket);
+            IPEndPoint localEndPoint = new IPEndPoint(System.Net.IPAddress.Any, 1900);
+            newSock.Bind(localEndPoint);
 
-            R_Ep = new IPEndPoint(0, 1900);
+            _RemoteEndPoint = new IPEndPoint(0, 1900);
 
             // Start receiving
-            newSock.BeginReceiveFrom(MainBuffer, 0, 4096, SocketFlags.None, ref R_Ep, new AsyncCallback(HandleReceive), new object[] { newSock });
+            newSock.BeginReceiveFrom(MainBuffer, 0, 4096, SocketFlags.None, ref _RemoteEndPoint, new AsyncCallback(HandleReceive), new object[] { newSock });
         }
 
         private void DoMSearchDiscovery()
@@ -467,9 +467,9 @@ namespace TalbeDex
                 // only fetch the description document.  No need to fetch the entire device tree.
                 //
                 Uri uri = new Uri(address);
-                HttpWebRequest req1 = WebRequest.Create(uri) as HttpWebRequest;
+                HttpWebRequest request = WebRequest.Create(uri) as HttpWebRequest;
 
-                using (WebResponse response = req1.GetResponse())
+                using (WebResponse response = request.GetResponse())
                 using (Stream stream = response.GetResponseStream())
                 using (StreamReader reader = new StreamReader(stream))
                 {
@@ -510,9 +510,9 @@ namespace TalbeDex
             return this.ExcludedDeviceTypes != null && this.ExcludedDeviceTypes.Count > 0 && this.ExcludedDeviceTypes.Contains(type);
         }
 
-        private bool IsInWorkingSet(string type)
+        private bool IsInWorkingSet(string entry)
         {
-            return this._WorkingSet != null && this._WorkingSet.Count > 0 && this._WorkingSet.Contains(type);
+            return this._WorkingSet != null && this._WorkingSet.Count > 0 && this._WorkingSet.Contains(entry);
         }
     }
 
