@@ -452,8 +452,7 @@ namespace TalbeDex
                 {
                     string usn = line.Substring(4).Trim();
 
-                    Device device = new Device(usn);
-                    return device;
+                    return new Device(usn);
                 }
             }
 
