@@ -64,11 +64,11 @@ namespace WDOrionAPI
 		#endregion  Public constants
 
 		#region Protected/private constants
-		protected const uint FILE_FLAG_SEQUENTIAL_SCAN = (uint)0x08000000;
-		protected const uint FILE_FLAG_BACKUP_SEMANTICS = (uint)0x02000000;
-		protected const uint SEVERITY_ERROR = (uint)1;
-		protected const uint FACILITY_WIN32 = (uint)7;
-		protected const uint FILE_END = (uint)2;
+		protected const uint FILE_FLAG_SEQUENTIAL_SCAN = 0x08000000;
+		protected const uint FILE_FLAG_BACKUP_SEMANTICS = 0x02000000;
+		protected const uint SEVERITY_ERROR = 1;
+		protected const uint FACILITY_WIN32 = 7;
+		protected const uint FILE_END = 2;
 		#endregion  Protected/private constants
 
 		#region Protected fields
@@ -3034,7 +3034,7 @@ namespace WDOrionAPI
 	    {
 	        // Severity goes to bit 31, the facility to bits 16 and up, and the code to the low
 	        // bits. For example, (1, 7, 5) gives 0x80070005, which is -2147024891 as an int.
-	        return (int)((((uint)severity) << 31) | (((uint)facility) << 16) | ((uint)code));
+	        return (int)((severity << 31) | (facility << 16) | ((uint)code));
 	    }
 		#endregion HRESULT helpers
 
