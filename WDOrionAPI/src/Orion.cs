@@ -1934,7 +1934,6 @@ namespace WDOrionAPI
 
         public long GetRange(string path, long range, byte[] chunk, long count, TextWriter metrics = null)
 		{
-			long n = 0;
 			path = SetPath(path);
 
 			// Prepare the count
@@ -2491,8 +2490,6 @@ namespace WDOrionAPI
 		#region Public static methods
 		static public Orion Create(string ipAddress)
 		{
-			var baseURI = new UriBuilder("http", ipAddress, 80, API_VERSION);
-
 			var myOrion = new Orion(ipAddress);
 
 			// The model name is read from the device to choose the subclass. The probe instance is
