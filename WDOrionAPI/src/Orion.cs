@@ -2044,7 +2044,7 @@ namespace WDOrionAPI
             if (modifiedTime != 0)
             {
                 // mtime is sent only when non-zero, so 0 means "let the device set the time".
-                param += string.Format("&mtime={0}", modifiedTime).ToString();
+                param += string.Format("&mtime={0}", modifiedTime);
             }
 
             param = GetAuthParams(param);
