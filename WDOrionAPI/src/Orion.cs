@@ -1296,7 +1296,7 @@ namespace WDOrionAPI
 
 		public DirListing GetDirListing(string path, bool includeHidden=false, TextWriter metrics = null)
 		{
-			DirListing dirComponent = null;
+			DirListing dirListing = null;
 
 			path = SetPath(path);
 			string param = string.Empty;
@@ -1323,14 +1323,14 @@ namespace WDOrionAPI
 				DirComponentEntries dirComponentEntries = _httpHelper.GetResponseObject(request, typeof(DirComponentEntries), new HttpStatusCode[] { HttpStatusCode.NotFound }, "dir exception", verboseBody: true) as DirComponentEntries;
 				if (dirComponentEntries != null)
 				{
-					dirComponent = new DirListing();
+					dirListing = new DirListing();
 					// An entry that DirListing rejects is logged and skipped; the rest of the
 					// listing is kept. With no response, null is returned.
 					foreach (DirComponentEntry entry in dirComponentEntries)
 					{
 						try
 						{
-							dirComponent.Add(entry);
+							dirListing.Add(entry);
 						}
 						catch (Exception e)
 						{
@@ -1339,7 +1339,7 @@ namespace WDOrionAPI
 						}
 					}
 				}
-				return dirComponent;
+				return dirListing;
 			}
 			finally
 			{
@@ -1579,7 +1579,7 @@ namespace WDOrionAPI
 			DeviceUser dev = ocs.DeviceUser(DeviceUserID, DeviceUserAuthCode);
 			
 			// To create download URL
-			var uBuilder = string.Format("http://{0}.{1}.{2}{3}{4}{5}&request_auth_code={6}",
+			var downloadUrl = string.Format("http://{0}.{1}.{2}{3}{4}{5}&request_auth_code={6}",
 				dev.Device.Name, 
 				dev.Device.UserSubDomain,
 				dev.Device.ServerDomain,
@@ -1590,7 +1590,7 @@ namespace WDOrionAPI
 
             // EscapeUriString leaves '#' alone, and it would otherwise start a fragment and cut
             // off the query, so it is escaped by hand.
-            var webDownloadUrl = Uri.EscapeUriString(uBuilder).Replace("#", "%23");
+            var webDownloadUrl = Uri.EscapeUriString(downloadUrl).Replace("#", "%23");
 
 			return webDownloadUrl;
 		}
@@ -2399,9 +2399,9 @@ namespace WDOrionAPI
 
 		public virtual DateTimeConfiguration GetDateTimeConfiguration(string adminUserName, string adminPassword)
 		{
-			const string param1 = "date_time_configuration";
+			const string resource = "date_time_configuration";
 
-			string param = GetAuthParams(param1);
+			string param = GetAuthParams(resource);
 
             HttpWebRequest request = _httpHelper.GetRequest(URLToUse, param, verboseBody: true);
             
@@ -2439,9 +2439,9 @@ namespace WDOrionAPI
 
 		public virtual TimeZones GetTimeZones(string adminUserName, string adminPassword)
 		{
-			const string param1 = "time_zones";
+			const string resource = "time_zones";
 
-			string param = GetAuthParams(param1);
+			string param = GetAuthParams(resource);
 
 			HttpWebRequest request = _httpHelper.GetRequest(URLToUse, param, verboseBody: true);
 
@@ -2564,15 +2564,15 @@ namespace WDOrionAPI
 		/// </summary>
 		static public string ComputeHash(string value)
 		{
-            byte[] hashBytes = Encoding.UTF8.GetBytes(value);
+            byte[] valueBytes = Encoding.UTF8.GetBytes(value);
 
 			HashAlgorithm algo = new SHA256Managed();
 
 			// Calculate the hash from the signature data
-            byte[] hashString = algo.ComputeHash(hashBytes);
+            byte[] hash = algo.ComputeHash(valueBytes);
 
 			// Convert to HEX string
-			string dacHASH = BitConverter.ToString(hashString).Replace("-", string.Empty);
+			string dacHASH = BitConverter.ToString(hash).Replace("-", string.Empty);
 
 			return dacHASH.ToLower();
 		}
