@@ -60,11 +60,11 @@ namespace WDOrionAPI
             pairs.Add("owner", adminUserName); 
             pairs.Add("pw", encodedPassword); 
  
-            string localFilePath = string.Format("firmware_update_configuration?{0}", _httpHelper.GetParameters(pairs)); 
+            string param = string.Format("firmware_update_configuration?{0}", _httpHelper.GetParameters(pairs)); 
              
-            localFilePath = GetAuthParams(localFilePath); 
+            param = GetAuthParams(param); 
  
-            var request = _httpHelper.GetRequest(URLToUse, localFilePath, "PUT"); 
+            var request = _httpHelper.GetRequest(URLToUse, param, "PUT"); 
              
             // Without this Clear, Add would throw on a duplicate key and the body would repeat the
             // credentials.
@@ -98,9 +98,9 @@ namespace WDOrionAPI
                 return;
             }
 
-            string localFilePath = "eula_acceptance";
-            localFilePath = GetAuthParams(localFilePath);
-            var request = _httpHelper.GetRequest(URLToUse, localFilePath, "POST");
+            string param = "eula_acceptance";
+            param = GetAuthParams(param);
+            var request = _httpHelper.GetRequest(URLToUse, param, "POST");
 
             // no need to encode anything 
             string content = "accepted=yes";
@@ -121,9 +121,9 @@ namespace WDOrionAPI
             {
                 return true;
             }
-            string localFilePath = "eula_acceptance";
-            localFilePath = GetAuthParams(localFilePath);
-            var request = _httpHelper.GetRequest(URLToUse, localFilePath);
+            string param = "eula_acceptance";
+            param = GetAuthParams(param);
+            var request = _httpHelper.GetRequest(URLToUse, param);
             var response = _httpHelper.GetResponseObject(request, typeof(EulaAcceptance), new HttpStatusCode[] { HttpStatusCode.NotFound }) as EulaAcceptance;
             if (response != null)
             {
@@ -177,10 +177,10 @@ namespace WDOrionAPI
             Dictionary<string, string> pairs = new Dictionary<string, string>();
             pairs.Add("owner", adminUserName);
             pairs.Add("pw", encodedPassword);
-            string localFilePath = string.Format("date_time_configuration?{0}", _httpHelper.GetParameters(pairs));
+            string param = string.Format("date_time_configuration?{0}", _httpHelper.GetParameters(pairs));
             
-            localFilePath = GetAuthParams(localFilePath);
-            var request = _httpHelper.GetRequest(URLToUse, localFilePath);
+            param = GetAuthParams(param);
+            var request = _httpHelper.GetRequest(URLToUse, param);
             var response = _httpHelper.GetResponseObject(request, typeof(DateTimeConfiguration)) as DateTimeConfiguration;
             // If the reply does not deserialize, response is null and this line throws a
             // NullReferenceException.
@@ -202,10 +202,10 @@ namespace WDOrionAPI
             Dictionary<string, string> pairs = new Dictionary<string, string>();
             pairs.Add("owner", adminUserName);
             pairs.Add("pw", encodedPassword);
-            string localFilePath = string.Format("date_time_configuration?{0}", _httpHelper.GetParameters(pairs));
+            string param = string.Format("date_time_configuration?{0}", _httpHelper.GetParameters(pairs));
 
-            localFilePath = GetAuthParams(localFilePath);
-            var request = _httpHelper.GetRequest(URLToUse, localFilePath, "PUT");
+            param = GetAuthParams(param);
+            var request = _httpHelper.GetRequest(URLToUse, param, "PUT");
 
             pairs.Clear();
             pairs.Add("datetime", dateTimeConfig.DateTime);
@@ -237,10 +237,10 @@ namespace WDOrionAPI
             Dictionary<string, string> pairs = new Dictionary<string, string>();
             pairs.Add("owner", adminUserName);
             pairs.Add("pw", encodedPassword);
-            string localFilePath = string.Format("time_zones?{0}", _httpHelper.GetParameters(pairs));
+            string param = string.Format("time_zones?{0}", _httpHelper.GetParameters(pairs));
 
-            localFilePath = GetAuthParams(localFilePath);
-            var request = _httpHelper.GetRequest(URLToUse, localFilePath);
+            param = GetAuthParams(param);
+            var request = _httpHelper.GetRequest(URLToUse, param);
             var response = _httpHelper.GetResponseObject(request, typeof(TimeZones)) as TimeZones;
             return response;
         }
