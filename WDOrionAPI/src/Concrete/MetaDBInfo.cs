@@ -20,8 +20,7 @@ namespace WDOrionAPI.Concrete
         /// </summary>
         internal void Add(MetaDbInfoDir info)
         {
-            MetaDirectoryInfo info2 = new MetaDirectoryInfo(info);
-            Directories.Add(info2);
+            Directories.Add(new MetaDirectoryInfo(info));
         }
 
         internal void Add(MetaDirectoryInfo info)
@@ -34,8 +33,7 @@ namespace WDOrionAPI.Concrete
         /// </summary>
         internal void Add(MetaDbInfoFile info)
         {
-            MetaFileInfo info2 = new MetaFileInfo(info);
-            Files.Add(info2);
+            Files.Add(new MetaFileInfo(info));
         }
 
         internal void Add(MetaFileInfo info)
